@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Melrera.Passwords.Client.App.Views;
+
+public partial class SettingsView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this class adds no code of its own.
+    /// </summary>
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Melrera.Passwords.Crypto;
+
+public static class Module
+{
+    public const string Name = "Melrera.Passwords.Crypto";
+}

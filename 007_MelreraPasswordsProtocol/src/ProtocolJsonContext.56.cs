@@ -1,0 +1,137 @@
+using System.Text.Json.Serialization;
+
+namespace Melrera.Passwords.Protocol;
+
+// snake_case + skip unknown fields + omit nulls when writing.
+[JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,
+    GenerationMode = JsonSourceGenerationMode.Metadata
+)]
+[JsonSerializable(typeof(VaultCursor))]
+// Auth handshake
+[JsonSerializable(typeof(Messages.AuthHelloMessage))]
+[JsonSerializable(typeof(Messages.AuthChallengeMessage))]
+[JsonSerializable(typeof(Messages.AuthResponseMessage))]
+[JsonSerializable(typeof(Messages.AuthMfaNeededMessage))]
+[JsonSerializable(typeof(Messages.MfaAssertion))]
+[JsonSerializable(typeof(Messages.AuthOkMessage))]
+[JsonSerializable(typeof(Messages.IdlePolicy))]
+[JsonSerializable(typeof(Messages.DekWrap))]
+[JsonSerializable(typeof(Messages.AuthFailMessage))]
+// Sync turn
+[JsonSerializable(typeof(Messages.SyncPullMessage))]
+[JsonSerializable(typeof(Messages.SyncPushMessage))]
+[JsonSerializable(typeof(Messages.SyncOp))]
+// Catch-up turn
+[JsonSerializable(typeof(Messages.SyncCatchupMessage))]
+[JsonSerializable(typeof(Messages.CatchupEvent))]
+// Tail
+[JsonSerializable(typeof(Messages.SyncAckMessage))]
+[JsonSerializable(typeof(Messages.SyncConflict))]
+[JsonSerializable(typeof(Messages.Checkpoint))]
+[JsonSerializable(typeof(Messages.SyncCompleteMessage))]
+// Sync head + item history
+[JsonSerializable(typeof(Messages.SyncHead))]
+[JsonSerializable(typeof(Messages.ItemHistoryQueryMessage))]
+[JsonSerializable(typeof(Messages.ItemHistoryPageMessage))]
+[JsonSerializable(typeof(Messages.ItemHistoryVersion))]
+// Vault / sharing / rotation
+[JsonSerializable(typeof(Messages.VaultCreateMessage))]
+[JsonSerializable(typeof(Messages.VaultShareMessage))]
+[JsonSerializable(typeof(Messages.VaultRevokeMessage))]
+[JsonSerializable(typeof(Messages.VaultRotateBeginMessage))]
+[JsonSerializable(typeof(Messages.VaultRotateBeginAck))]
+[JsonSerializable(typeof(Messages.VaultRotateStageMessage))]
+[JsonSerializable(typeof(Messages.VaultRotateStageRow))]
+[JsonSerializable(typeof(Messages.VaultRotateStageAck))]
+[JsonSerializable(typeof(Messages.VaultRotateCommitMessage))]
+[JsonSerializable(typeof(Messages.VaultRotateAbortMessage))]
+// Vault metadata
+[JsonSerializable(typeof(Messages.VaultMetaMessage))]
+[JsonSerializable(typeof(Messages.MemberWrap))]
+// Flow control and errors
+[JsonSerializable(typeof(Messages.FlowControlMessage))]
+[JsonSerializable(typeof(Messages.ErrorMessage))]
+// Administration
+[JsonSerializable(typeof(Messages.DeviceRevokeMessage))]
+[JsonSerializable(typeof(Messages.PolicyPushMessage))]
+// Client update announce + release publishing
+[JsonSerializable(typeof(Messages.ClientUpdateAvailableMessage))]
+[JsonSerializable(typeof(Messages.ClientReleaseManifest))]
+[JsonSerializable(typeof(Messages.PublishClientReleaseResponse))]
+// Extension MFA + profile responses
+[JsonSerializable(typeof(Messages.MfaWebAuthnBeginMessage))]
+[JsonSerializable(typeof(Messages.MfaWebAuthnFinishMessage))]
+[JsonSerializable(typeof(Messages.MfaWebAuthnOkMessage))]
+[JsonSerializable(typeof(Messages.MfaWebAuthnFailMessage))]
+[JsonSerializable(typeof(Messages.KdfParams))]
+[JsonSerializable(typeof(Messages.DeviceInfo))]
+[JsonSerializable(typeof(Messages.SessionTokens))]
+[JsonSerializable(typeof(Messages.RegisterRequest))]
+[JsonSerializable(typeof(Messages.RegisterResponse))]
+[JsonSerializable(typeof(Messages.LoginBeginRequest))]
+[JsonSerializable(typeof(Messages.LoginBeginResponse))]
+[JsonSerializable(typeof(Messages.EnrollRequest))]
+[JsonSerializable(typeof(Messages.TokenRefreshRequest))]
+[JsonSerializable(typeof(Messages.TotpBeginResponse))]
+[JsonSerializable(typeof(Messages.TotpConfirmRequest))]
+[JsonSerializable(typeof(Messages.TotpConfirmResponse))]
+[JsonSerializable(typeof(Messages.TotpResetRequest))]
+[JsonSerializable(typeof(Messages.EntraBindRequest))]
+[JsonSerializable(typeof(Messages.EntraBindResponse))]
+[JsonSerializable(typeof(Messages.InviteRequest))]
+[JsonSerializable(typeof(Messages.InviteResponse))]
+[JsonSerializable(typeof(Messages.VerifyEmailRequest))]
+[JsonSerializable(typeof(Messages.OkResponse))]
+[JsonSerializable(typeof(Messages.DirectoryResponse))]
+[JsonSerializable(typeof(Messages.DirectoryUsersResponse))]
+[JsonSerializable(typeof(Messages.DirectoryUserDto))]
+[JsonSerializable(typeof(Messages.VaultMembersResponse))]
+[JsonSerializable(typeof(Messages.VaultMemberDto))]
+[JsonSerializable(typeof(Messages.HealthResponse))]
+[JsonSerializable(typeof(Messages.SessionProfileResponse))]
+// Integration help document
+[JsonSerializable(typeof(Shared.IntegrationHelpDocument))]
+[JsonSerializable(typeof(Shared.HelpTopic))]
+[JsonSerializable(typeof(Messages.Jwk))]
+[JsonSerializable(typeof(Messages.JwksResponse))]
+[JsonSerializable(typeof(Messages.ClientExportAuditRequest))]
+// Web operator console (administration/operator)
+[JsonSerializable(typeof(Messages.AdminSetupRequest))]
+[JsonSerializable(typeof(Messages.AdminLoginRequest))]
+[JsonSerializable(typeof(Messages.AdminMfaRequest))]
+[JsonSerializable(typeof(Messages.AdminPasswordRequest))]
+[JsonSerializable(typeof(Messages.AdminTotpConfirmRequest))]
+[JsonSerializable(typeof(Messages.AdminSettingsRequest))]
+[JsonSerializable(typeof(Messages.AdminInviteCreateRequest))]
+[JsonSerializable(typeof(Messages.AdminOperatorCreateRequest))]
+[JsonSerializable(typeof(Messages.AdminOperatorListResponse))]
+[JsonSerializable(typeof(Messages.AdminOperatorDto))]
+[JsonSerializable(typeof(Messages.AdminMeResponse))]
+[JsonSerializable(typeof(Messages.AdminLoginResponse))]
+[JsonSerializable(typeof(Messages.AdminStatsResponse))]
+[JsonSerializable(typeof(Messages.AdminUserListResponse))]
+[JsonSerializable(typeof(Messages.AdminUserDto))]
+[JsonSerializable(typeof(Messages.AdminInviteListResponse))]
+[JsonSerializable(typeof(Messages.AdminInviteDto))]
+[JsonSerializable(typeof(Messages.AdminInviteCreatedResponse))]
+[JsonSerializable(typeof(Messages.AdminDeviceListResponse))]
+[JsonSerializable(typeof(Messages.AdminDeviceDto))]
+[JsonSerializable(typeof(Messages.AdminVaultListResponse))]
+[JsonSerializable(typeof(Messages.AdminVaultDto))]
+[JsonSerializable(typeof(Messages.AdminAuditListResponse))]
+[JsonSerializable(typeof(Messages.AdminAuditDto))]
+[JsonSerializable(typeof(Messages.AdminSettingsResponse))]
+[JsonSerializable(typeof(Messages.AdminUpdateInfoResponse))]
+[JsonSerializable(typeof(Messages.AdminHubPullRequest))]
+[JsonSerializable(typeof(Messages.AdminHubOfferDto))]
+[JsonSerializable(typeof(Messages.AdminHubUpdateResponse))]
+[JsonSerializable(typeof(Messages.AdminServerApplyResponse))]
+[JsonSerializable(typeof(Messages.AdminTotpBeginResponse))]
+[JsonSerializable(typeof(Messages.AdminRecoverUserResponse))]
+[JsonSerializable(typeof(Messages.RecoveryEscrowRequest))]
+public partial class ProtocolJsonContext : JsonSerializerContext
+{
+}
