@@ -148,6 +148,8 @@ public sealed class ItemPlaintext : IDisposable
     {
         if (json.Length > MaxJsonLength)
             throw new ArgumentException("Item metadata JSON exceeds 32 KiB.");
+        if (json.IsEmpty)
+            return;
         try
         {
             Utf8JsonReader reader = new(json);

@@ -404,6 +404,45 @@ internal static class SodiumInterop
             throw new CryptographicException("AEAD encrypt failed.");
     }
 
+    internal static unsafe bool AeadDecrypt(
+        ReadOnlySpan<byte> key,
+        ReadOnlySpan<byte> nonce,
+        ReadOnlySpan<byte> ciphertext,
+        ReadOnlySpan<byte> aad,
+        Span<byte> plaintext)
+    {
+        EnsureInitialized();
+        RequireAeadKey(key);
+        if (nonce.Length != CryptoAeadXChaCha20Poly1305IetfNpubBytes)
+            throw new ArgumentException("XChaCha20-Poly1305 nonce must be 24 bytes.", nameof(nonce));
+        // Output is ciphertext less its 16-byte tag; a MAC failure returns false, not an exception.
+        if (plaintext.Length != ciphertext.Length - CryptoAeadXChaCha20Poly1305IetfAbytes)
+            throw new ArgumentException("Plaintext buffer must be ciphertext length less 16 bytes.", nameof(plaintext));
+
+        ulong plainLen = 0;
+        int rc;
+        fixed (byte* keyPtr = &key.GetPinnableReference())
+        fixed (byte* noncePtr = &nonce.GetPinnableReference())
+        fixed (byte* cipherPtr = &ciphertext.GetPinnableReference())
+        fixed (byte* aadPtr = &aad.GetPinnableReference())
+        fixed (byte* outPtr = &plaintext.GetPinnableReference())
+        {
+            var aadP = aad.Length == 0 ? null : aadPtr;
+            rc = crypto_aead_xchacha20poly1305_ietf_decrypt(
+                outPtr,
+                &plainLen,
+                null,
+                cipherPtr,
+                (ulong)ciphertext.Length,
+                aadP,
+                (ulong)aad.Length,
+                noncePtr,
+                keyPtr);
+        }
+
+        return rc == 0;
+    }
+
     internal static unsafe void BoxSeal(
         ReadOnlySpan<byte> plaintext,
         ReadOnlySpan<byte> publicKey,
