@@ -55,7 +55,9 @@ public static class BrowserProcessDenyList
         if (IsMicrosoftPublisher(publisher) && MicrosoftBrowserImages.Contains(image))
             return true;
 
-        if (IsGoogleOrMozillaPublisher(publisher) && ImageNames.Contains(image))
+        // Google and Mozilla sign browsers and their helpers under other image names, so their
+        // publisher alone denies.
+        if (IsGoogleOrMozillaPublisher(publisher))
             return true;
 
         return false;
@@ -89,9 +91,9 @@ public static class BrowserProcessDenyList
             return string.Empty;
 
         // Forward slashes become backslashes, and surrounding whitespace is trimmed, before the
-        // file name is taken.
+        // file name is taken after the last backslash, so a Windows path splits on every system.
         var normalized = imageName.Replace('/', '\\').Trim();
-        var name = Path.GetFileName(normalized);
+        var name = normalized[(normalized.LastIndexOf('\\') + 1)..];
         // A path ending in a separator yields an empty file name, so the whole trimmed input is
         // kept instead.
         if (string.IsNullOrEmpty(name))
