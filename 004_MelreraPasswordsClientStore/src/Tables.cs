@@ -60,6 +60,27 @@ namespace Melrera.Passwords.Client.Store
         public bool Dirty { get; set; }
     }
 
+    /// <summary>A row in the local <c>vaults</c> table.</summary>
+    public sealed class VaultRow
+    {
+        public Guid VaultId { get; set; }
+        public string Kind { get; set; } = "";
+        public byte[] NameEnc { get; set; } = Array.Empty<byte>();
+        public int Epoch { get; set; }
+        public byte[] DekWrap { get; set; } = Array.Empty<byte>();
+        public long Revision { get; set; }
+        public string Role { get; set; } = "";
+        public DateTimeOffset UpdatedAt { get; set; }
+    }
+
+    /// <summary>A row in the local <c>pending_ops</c> table: one serialized sync op awaiting push.</summary>
+    public sealed class PendingOpRow
+    {
+        public Guid OpId { get; set; }
+        public byte[] Payload { get; set; } = Array.Empty<byte>();
+        public DateTimeOffset CreatedAt { get; set; }
+    }
+
     /// <summary>Well-known <c>meta</c>-table keys.</summary>
     public static class MetaKeys
     {
