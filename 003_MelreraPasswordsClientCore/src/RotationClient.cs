@@ -239,7 +239,7 @@ public sealed class RotationClient
         }
 
         // COMMIT and ABORT both answer with a Meta frame rather than echoing their own opcode.
-        if (response.Opcode != Opcode.Meta)
+        if (response.Opcode != Opcode.VaultMeta)
         {
             throw new SyncException("PROTO", $"unexpected opcode {response.Opcode} during {opcode}.");
         }

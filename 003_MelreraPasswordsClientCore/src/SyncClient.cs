@@ -179,7 +179,7 @@ public sealed class SyncClient : IAsyncDisposable
             {
                 case Opcode.Ping:
                 case Opcode.Pong:
-                case Opcode.Flow:
+                case Opcode.FlowControl:
                     continue;
                 default:
                     return frame;
@@ -416,7 +416,7 @@ public sealed class SyncClient : IAsyncDisposable
 
         // The MFA assertion is sent again only when the server asks for it. With no assertion, the
         // handshake fails with MFA_REQUIRED.
-        if (next.Opcode == Opcode.MfaChallenge)
+        if (next.Opcode == Opcode.AuthMfaNeeded)
         {
             if (mfa is null)
             {
@@ -424,7 +424,7 @@ public sealed class SyncClient : IAsyncDisposable
             }
 
             byte[] mfaPayload = ProtocolJson.Serialize(mfa, ProtocolJsonContext.Default.MfaAssertion);
-            Frame mfaFrame = Frame.Handshake(Opcode.MfaResponse, mfaPayload);
+            Frame mfaFrame = Frame.Handshake(Opcode.MfaAssert, mfaPayload);
             await WsFrameIo.SendAsync(_socket, mfaFrame, _sendGate, cancellationToken);
             next = await ReceiveHandshakeAsync(cancellationToken);
             if (next.Opcode == Opcode.AuthFail)
@@ -570,7 +570,7 @@ public sealed class SyncClient : IAsyncDisposable
                     case Opcode.Pong:
                         _lastPongAt = DateTimeOffset.UtcNow;
                         break;
-                    case Opcode.Flow:
+                    case Opcode.FlowControl:
                     {
                         FlowControlMessage flow = ProtocolJson.Deserialize(
                             opened,
@@ -589,7 +589,7 @@ public sealed class SyncClient : IAsyncDisposable
                         LastPolicy = ProtocolJson.Deserialize(opened, ProtocolJsonContext.Default.PolicyPushMessage);
                         continue;
                     }
-                    case Opcode.ClientUpdateAvailable:
+                    case Opcode.UpdateAvailable:
                     {
                         try
                         {

@@ -7,8 +7,35 @@ namespace Melrera.Passwords.Protocol.Messages;
 /// The first frame the client sends on a channel; any other first message gets
 /// ErrorMessage.NotFirstAuthMessage.
 /// </summary>
-public sealed class AuthHelloMessage { public byte[]? ServerToken { get; set; } }
-public sealed class AuthChallengeMessage { public byte[]? Challenge { get; set; } }
+public sealed class AuthHelloMessage
+{
+    public byte[]? ServerToken { get; set; }
+    public Guid UserId { get; set; }
+    public Guid DeviceId { get; set; }
+    /// <summary>
+    /// Both handshake signatures cover its SHA-256, so the server checks it against the same bytes.
+    /// </summary>
+    public byte[] AccessToken { get; set; } = [];
+    public byte[] ClientEphX25519Pk { get; set; } = [];
+    public byte[] NonceC { get; set; } = [];
+    /// <summary>
+    /// The seq of the client's first sealed frame after AUTH_OK.
+    /// </summary>
+    public uint ClientSeqStart { get; set; }
+    public int Proto { get; set; }
+    public string? ClientVersion { get; set; }
+    public bool LiveTeam { get; set; }
+}
+
+/// <summary>
+/// The server's ephemeral X25519 key and its 24-byte nonce, mixed into the session keys.
+/// </summary>
+public sealed class AuthChallengeMessage
+{
+    public byte[]? Challenge { get; set; }
+    public byte[] ServerEphX25519Pk { get; set; } = [];
+    public byte[] NonceS { get; set; } = [];
+}
 /// <summary>
 /// Carries the client's device proof. Every field but KdfOptions is nullable, so null fields are
 /// left out of the JSON, and absent fields deserialise as null.
@@ -16,15 +43,16 @@ public sealed class AuthChallengeMessage { public byte[]? Challenge { get; set; 
 public sealed class AuthResponseMessage
 {
     /// <summary>
-    /// This is required, so deserialising JSON without kdf_options throws rather than yielding an
-    /// empty list.
+    /// Empty by default: the WebSocket handshake answers with signatures and sends no KDF options.
     /// </summary>
-    public required IReadOnlyList<KdfParams> KdfOptions { get; init; }
+    public IReadOnlyList<KdfParams> KdfOptions { get; init; } = [];
     public string? UserSalt { get; set; }
     public string? UserId { get; set; }
     public string? DeviceId { get; set; }
     public byte[]? SigDevice { get; set; }
     public byte[]? ClientMac { get; set; }
+    public byte[]? SigIdentity { get; set; }
+    public MfaAssertion? Mfa { get; set; }
 }
 
 /// <summary>Server: MFA required before vault <see cref="AuthOkMessage"/>.</summary>
@@ -80,6 +108,13 @@ public sealed class AuthOkMessage
 
     /// <summary>AUTH 2026-07: server-enforced idle timeout (lazy evaluation on each authenticated RPC).</summary>
     public IdlePolicy? Idle { get; set; }
+
+    /// <summary>
+    /// Bound into every sealed frame's AAD (see <see cref="SessionAead"/>).
+    /// </summary>
+    public Guid SessionId { get; set; }
+    public List<VaultCursor> VaultCursors { get; set; } = [];
+    public List<DekWrap> DekWraps { get; set; } = [];
 }
 
 /// <summary>
@@ -89,108 +124,22 @@ public sealed class AuthOkMessage
 public sealed class IdlePolicy { public required int IdleWarnSeconds { get; init; } public required int IdleLockSeconds { get; init; } }
 
 /// <summary>
-/// A wrapped data key. A null ItemId means the vault-metadata key; it is still required, so the
-/// JSON must carry item_id, even when it is null.
+/// A wrapped data key. A null ItemId means the vault-metadata key, and is left out of the JSON.
 /// </summary>
 public sealed class DekWrap
 {
     public required Guid VaultId { get; init; }
-    public required Guid? ItemId { get; init; } // null = vault-metadata DEK
-    public required byte[] WrappedDek { get; init; }
-}
-
-public sealed class AuthFailMessage { public string? Reason { get; set; } }
-
-/// <summary>
-/// A null PullThroughGlobalSeq is left out of the JSON. Cursor is required and may not be omitted.
-/// </summary>
-public sealed class SyncPullMessage { public required string Cursor { get; init; } public long? PullThroughGlobalSeq { get; init; } }
-public sealed class SyncPushMessage { public required IReadOnlyList<SyncOp> Ops { get; init; } }
-/// <summary>
-/// ItemId is required but nullable: the JSON must carry item_id, even when it is null.
-/// ExpectedVaultRev defaults to 0 when absent.
-/// </summary>
-public sealed class SyncOp
-{
-    public required Guid ClientOpId { get; init; }
-    public required Guid VaultId { get; init; }
-    public required Guid? ItemId { get; init; }
-    public long ExpectedVaultRev { get; set; }
-    public byte[]? Ciphertext { get; set; }
+    public Guid? ItemId { get; init; } // null = vault-metadata DEK
+    public required byte[] Wrap { get; init; }
+    public byte[]? NameEnc { get; init; }
+    public int Epoch { get; init; }
+    public string? Role { get; init; }
 }
 
 /// <summary>
-/// ServerGlobalSeq is a non-nullable long, so it is always written, 0 included. ServerCursor is
-/// left out when null.
+/// Code is one of <see cref="ErrorCodes"/>; Message is human text.
 /// </summary>
-public sealed class SyncCatchupMessage
-{
-    public required IReadOnlyList<CatchupEvent> Events { get; init; }
-    public string? ServerCursor { get; set; }
-    public long ServerGlobalSeq { get; set; }
-}
-
-/// <summary>
-/// CurrentState is a required string. IntentBlob and Ciphertext are independently optional.
-/// </summary>
-public sealed class CatchupEvent
-{
-    public required Guid VaultId { get; init; }
-    public required Guid ItemId { get; init; }
-    public long VaultRev { get; set; }
-    public long LocalSeq { get; set; }
-    public required string CurrentState { get; init; }
-    public byte[]? IntentBlob { get; set; }
-    public byte[]? Ciphertext { get; set; }
-}
-
-/// <summary>
-/// Accepted and Conflicts are both required, so an ack with no conflicts still sends an empty
-/// conflicts array.
-/// </summary>
-public sealed class SyncAckMessage
-{
-    public required IReadOnlyList<SyncOp> Accepted { get; init; }
-    public required IReadOnlyList<SyncConflict> Conflicts { get; init; }
-    public string? ServerCursor { get; set; }
-}
-/// <summary>
-/// Reason is free text; the conflict is identified by ClientOpId from the pushed SyncOp.
-/// </summary>
-public sealed class SyncConflict
-{
-    public required Guid ClientOpId { get; init; }
-    public required string Reason { get; init; }
-    public long ServerVaultRev { get; set; }
-    public byte[]? ServerCiphertext { get; set; }
-}
-
-/// <summary>
-/// Client→server push of the authenticated, <b>client-encrypted</b> recent event-history bundle that the
-/// client already builds locally (audit #16). The server stores the opaque Ciphertext under the
-/// caller's own user id (vault-metadata scope) and never decrypts it. Surfaced on this account's
-/// devices via <see cref="ItemHistoryQueryMessage"/> (scope <c>USER</c>).
-/// </summary>
-public sealed class SyncCompleteMessage
-{
-    /// <summary>
-    /// Required, and sent as base64. This contract does not interpret it.
-    /// </summary>
-    public required byte[] Ciphertext { get; init; }
-
-    /// <summary>The per-vault newest-first head this client just established (vault-scope selection + guard).</summary>
-    public IReadOnlyList<SyncHead>? Heads { get; init; }
-}
-
-/// <summary>One vault's newest-first head. <c>TopOpId</c> is null when the vault has no history.</summary>
-public sealed class SyncHead
-{
-    /// <summary>
-    /// VaultId is required; a missing top_op_id and an explicit null both read as "no history".
-    /// </summary>
-    public required Guid VaultId { get; init; }
-    public Guid? TopOpId { get; init; }
-}
+public sealed class AuthFailMessage { public string? Code { get; set; } public string? Message { get; set; } }
 
 /// <summary>
 /// Authenticated cursor request for the caller's encrypted global activity history. Results stay strictly
@@ -203,6 +152,16 @@ public sealed class ItemHistoryQueryMessage
     /// Required even when ClientInstallationId narrows the selection further.
     /// </summary>
     public required Guid VaultId { get; init; }
+    /// <summary>
+    /// Echoed in ItemHistoryPageMessage.QueryId, so a reply is matched to its query.
+    /// </summary>
+    public Guid QueryId { get; set; }
+    public byte[] AppFingerprint { get; set; } = [];
+    public byte[]? AccountKey { get; set; }
+    /// <summary>
+    /// Null asks for the newest page; otherwise the page holds versions older than this one.
+    /// </summary>
+    public Guid? BeforeVersionId { get; set; }
     // Client-machine-qualified selector for the caller's current machine. Null is compatible with old
     // clients; when present, every page is limited to client_ops it produced.
     public Guid? ClientInstallationId { get; set; }
@@ -219,6 +178,7 @@ public sealed class ItemHistoryQueryMessage
 /// <summary>An authenticated, client-encrypted history page plus chain metadata for cache integrity.</summary>
 public sealed class ItemHistoryPageMessage
 {
+    public Guid QueryId { get; set; }
     /// <summary>Compatibility/newest-sync envelope. Null after the chronological cursor is exhausted.</summary>
     public byte[]? Ciphertext { get; set; }
     /// <summary>
@@ -249,20 +209,19 @@ public sealed class ItemHistoryPageMessage
 public sealed class ItemHistoryVersion
 {
     /// <summary>
-    /// All fields are required, so a version entry missing any of them fails deserialisation.
+    /// Only ItemId is required, so a version entry without item_id fails deserialisation.
     /// </summary>
-    public required Guid OpId { get; init; }
-    public required Guid VaultId { get; init; }
+    public Guid OpId { get; init; }
+    public Guid VaultId { get; init; }
     public required Guid ItemId { get; init; }
-    public required long VaultRev { get; init; }
-    public required byte[] Ciphertext { get; init; }
-}
-
-/// <summary>(AUTH 2026-06) server-only recovery-escrow envelope (operator cannot read).</summary>
-public sealed class RecoveryEscrowRequest
-{
-    /// <summary>
-    /// Required opaque bytes, sent as base64.
-    /// </summary>
-    public required byte[] Envelope { get; init; }
+    public ulong Revision { get; init; }
+    public byte[] Envelope { get; init; } = [];
+    public Guid VersionId { get; init; }
+    public Guid? ParentVersionId { get; init; }
+    public byte[] AppFingerprint { get; init; } = [];
+    public byte[]? AccountKey { get; init; }
+    public int Epoch { get; init; }
+    public bool Deleted { get; init; }
+    public DateTimeOffset ServerTs { get; init; }
+    public Guid DeviceId { get; init; }
 }
