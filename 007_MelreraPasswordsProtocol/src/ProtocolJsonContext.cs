@@ -84,6 +84,7 @@ namespace Melrera.Passwords.Protocol;
 [JsonSerializable(typeof(LoginBeginResponse))]
 [JsonSerializable(typeof(EnrollRequest))]
 [JsonSerializable(typeof(TokenRefreshRequest))]
+[JsonSerializable(typeof(TokenRefreshResponse))]
 [JsonSerializable(typeof(TotpBeginResponse))]
 [JsonSerializable(typeof(TotpConfirmRequest))]
 [JsonSerializable(typeof(TotpConfirmResponse))]

@@ -64,6 +64,16 @@ public sealed class RegisterRequest : IIntegrationSchema
     public required byte[] AccountMetaCiphertext { get; init; }
     public required byte[] DekGroupsWrappedDek { get; init; }
     public required List<KdfParams> KdfOptions { get; init; }
+    /// <summary>
+    /// The ids the client gave its local vault and device, and the public keys the sync handshake
+    /// is later checked against (identity Ed25519, identity X25519, <see cref="DevicePublicKey"/>).
+    /// </summary>
+    public Guid UserId { get; set; }
+    public Guid DeviceId { get; set; }
+    public byte[] IdentityPublicKey { get; set; } = [];
+    public byte[] IdentityX25519PublicKey { get; set; } = [];
+    public string? InviteToken { get; set; }
+    public string? EntraIdToken { get; set; }
 
     /// <summary>
     /// JsonIgnore keeps this computed list out of the serialised body.
