@@ -74,10 +74,11 @@ public interface IUnlockService : IDisposable
     void Lock(LockReason reason);
     void Logout();
     /// <summary>
-    /// Copy of the unlocked account's sync key material, for building a sync client.
+    /// Copy of the unlocked account's sync key material, for building a sync client: the identity
+    /// and device Ed25519 secret keys that <see cref="SyncClient"/> signs with.
     /// Returns false if not unlocked. Caller owns zeroing the returned buffers.
     /// </summary>
-    bool TryCopySyncKeys(out Guid deviceId, out SecureBuffer identitySeed, out SecureBuffer deviceSeed);
+    bool TryCopySyncKeys(out Guid deviceId, out SecureBuffer identitySk, out SecureBuffer deviceSk);
 
     /// <summary>
     /// Copy of the DEK for one team vault and its epoch. Returns false when no key is

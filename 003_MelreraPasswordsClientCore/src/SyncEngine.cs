@@ -745,7 +745,7 @@ public sealed class SyncEngine
         try
         {
             SealedWrapHeader header = SealedWrap.Parse(wrap, out _);
-            return header.Kind == SealedWrapKind.Team ? "team" : "personal";
+            return header.Kind == SealedWrapKind.BoxSeal ? "team" : "personal";
         }
         catch (System.Security.Cryptography.CryptographicException)
         {

@@ -206,6 +206,24 @@ public sealed class UnlockService : IUnlockService, IDisposable
         }
     }
 
+    /// <summary>
+    /// Unlocks with an AUS already in hand, as the registrar has for the store it just created;
+    /// takes ownership of <paramref name="aus"/>.
+    /// </summary>
+    internal void UnlockWithAus(SecureBuffer aus, Guid deviceId)
+    {
+        BeginUnlock(UnlockState.UnlockingPassword);
+        try
+        {
+            CompleteUnlock(aus, deviceId);
+        }
+        catch
+        {
+            FailUnlock();
+            throw;
+        }
+    }
+
     public Task UnlockWithHelloAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
@@ -545,7 +563,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             RequireUnlocked_NoLock();
             var vaultId = Ids.NewUuidV7();
             using var dek = VaultDek.Generate();
-            var wrap = VaultDek.WrapPersonal(dek, _wk!, version: 1, vaultId, _layout.UserId);
+            var wrap = VaultDek.WrapPersonal(dek, _wk!, epoch: 1, vaultId, _layout.UserId);
             StoreNewVault(vaultId, "personal", label, wrap);
             return vaultId;
         }
@@ -577,13 +595,13 @@ public sealed class UnlockService : IUnlockService, IDisposable
             _wk!,
             wrapDocument.Keybag,
             _layout.UserId,
-            version: 73);
+            plaintextLength: 73);
         KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
         using var _ = ed25519;
         using (x25519)
         {
             var memberPublic = IdentityKeys.X25519PublicFromSecret(x25519.ReadOnlySpan);
-            return VaultDek.WrapForMember(dek, memberPublic, version: 1, vaultId, _layout.UserId);
+            return VaultDek.WrapForMember(dek, memberPublic, epoch: 1, vaultId, _layout.UserId);
         }
     }
 
@@ -673,7 +691,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
                 throw new UnlockException("Password or recovery key does not match the current wrap.", ex);
             }
 
-            using var oldKeybag = KeyHierarchy.OpenKeybag(oldWk, previous.Keybag, _layout.UserId, version: 470);
+            using var oldKeybag = KeyHierarchy.OpenKeybag(oldWk, previous.Keybag, _layout.UserId, plaintextLength: 470);
 
             using var newAus = KeyHierarchy.CreateAus();
             using var newWk = KeyHierarchy.DeriveWk(newAus, _layout.UserId);
@@ -714,7 +732,8 @@ public sealed class UnlockService : IUnlockService, IDisposable
                     WrappedCk = wrappedCk,
                     Blob = blob,
                     DeviceId = current.DeviceId,
-                    Kdf = current.Kdf
+                    Kdf = current.Kdf,
+                    ProtectionVersion = current.ProtectionVersion
                 };
             }
 
@@ -736,7 +755,8 @@ public sealed class UnlockService : IUnlockService, IDisposable
                     DeviceId = current.DeviceId,
                     Oid = current.Oid,
                     Tid = current.Tid,
-                    ClientId = current.ClientId
+                    ClientId = current.ClientId,
+                    ProtectionVersion = current.ProtectionVersion
                 };
             }
 
@@ -827,7 +847,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, version: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
                 ed25519.Dispose();
                 identitySeed = x25519;
@@ -1122,11 +1142,14 @@ public sealed class UnlockService : IUnlockService, IDisposable
         }
     }
 
-    /// <summary>Identity Ed25519 seed + device bundle seed for sync signing (unlocked only).</summary>
-    public bool TryCopySyncKeys(out Guid deviceId, out SecureBuffer? identitySeed, out SecureBuffer? deviceSeed)
+    /// <summary>
+    /// Identity and device Ed25519 secret keys (64 bytes, expanded from the keybag seed and the
+    /// device seed) for sync signing (unlocked only).
+    /// </summary>
+    public bool TryCopySyncKeys(out Guid deviceId, out SecureBuffer? identitySk, out SecureBuffer? deviceSk)
     {
-        identitySeed = null;
-        deviceSeed = null;
+        identitySk = null;
+        deviceSk = null;
         deviceId = Guid.Empty;
         lock (_gate)
         {
@@ -1138,18 +1161,24 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, version: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
                 x25519.Dispose();
-                identitySeed = ed25519;
-                deviceSeed = SecureBuffer.CopyFrom(_deviceSeed.ReadOnlySpan);
+                using (ed25519)
+                using (var identity = IdentityKeys.FromEd25519Seed(ed25519))
+                using (var device = IdentityKeys.FromEd25519Seed(_deviceSeed))
+                {
+                    identitySk = SecureBuffer.CopyFrom(identity.SecretKey.ReadOnlySpan);
+                    deviceSk = SecureBuffer.CopyFrom(device.SecretKey.ReadOnlySpan);
+                }
+
                 deviceId = _deviceId;
                 return true;
             }
             catch
             {
-                identitySeed?.Dispose();
-                identitySeed = null;
+                identitySk?.Dispose();
+                identitySk = null;
                 return false;
             }
         }
@@ -1178,7 +1207,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, version: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out identityEd, out identityX);
                 var memberPublic = IdentityKeys.X25519PublicFromSecret(identityX.ReadOnlySpan);
                 epoch = row.Epoch <= 0 ? 1 : row.Epoch;
@@ -1305,7 +1334,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var header = SealedWrap.Parse(row.DekWrap, out _);
-                if (header.Kind != SealedWrapKind.PersonalWk)
+                if (header.Kind != SealedWrapKind.Symmetric)
                 {
                     continue;
                 }
@@ -1323,7 +1352,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
         }
     }
 
-    private static byte[] DeviceSkAad(Guid deviceId) =>
+    internal static byte[] DeviceSkAad(Guid deviceId) =>
         Aad.Build("device-sk", deviceId, 1, Guid.Empty);
 
     private static byte[]? BackupFile(string path) =>

@@ -105,6 +105,20 @@ public static class ExternalVaultFormat
         return System.Xml.XmlReader.Create(input, settings);
     }
 
+    /// <summary>Loads XML text through <see cref="CreateSafeXmlReader"/>; malformed XML is a format error.</summary>
+    internal static System.Xml.Linq.XDocument LoadSafeXml(string text)
+    {
+        try
+        {
+            using var reader = CreateSafeXmlReader(new StringReader(text));
+            return System.Xml.Linq.XDocument.Load(reader);
+        }
+        catch (System.Xml.XmlException ex)
+        {
+            throw new ExternalVaultFormatException("The XML file could not be read: " + ex.Message, ex);
+        }
+    }
+
     private static bool StartsWith(ReadOnlySpan<byte> content, ReadOnlySpan<byte> magic)
     {
         return content.Length >= magic.Length && content[..magic.Length].SequenceEqual(magic);

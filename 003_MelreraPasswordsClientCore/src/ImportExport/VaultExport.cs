@@ -47,10 +47,9 @@ internal static class CredentialCsvFormat
         var urlCol = IndexOf(header, "url", "web site", "website", "web");
         var notesCol = IndexOf(header, "notes", "comments", "comment");
         var groupCol = IndexOf(header, "group", "folder");
-        // The first line is treated as a header whenever any of its cells is non-empty. Only an
-        // all-blank first line falls back to fixed positions, and that fallback has no group
-        // column.
-        var hasHeader = header.Any(h => h.Length > 0);
+        // The first line is a header when any of its cells is a known column name. Otherwise it is
+        // data read by fixed positions, and that fallback has no group column.
+        var hasHeader = new[] { titleCol, userCol, passCol, urlCol, notesCol, groupCol }.Any(col => col >= 0);
         if (!hasHeader)
         {
             titleCol = 0;
