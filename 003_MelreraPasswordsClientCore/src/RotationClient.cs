@@ -229,7 +229,7 @@ public sealed class RotationClient
         };
     }
 
-    private async Task<VaultMetaMessage> SendMetaAsync(Opcode opcode, byte[] payload, CancellationToken cancellationToken)
+    internal async Task<VaultMetaMessage> SendMetaAsync(Opcode opcode, byte[] payload, CancellationToken cancellationToken)
     {
         await _client.SendAsync(opcode, payload, cancellationToken).ConfigureAwait(false);
         Frame response = await _client.ReceiveApplicationAsync(cancellationToken).ConfigureAwait(false);

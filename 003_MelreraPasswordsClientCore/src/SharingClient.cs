@@ -18,27 +18,14 @@ public sealed class SharingClient
     }
 
     /// <summary>Registers a vault made on this device (VAULT_CREATE) with its owner wrap and sealed name.</summary>
-    public async Task<VaultMetaMessage> CreateVaultAsync(
+    public Task<VaultMetaMessage> CreateVaultAsync(
         VaultCreateMessage message,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(message);
-        await _client.SendAsync(
+        return new RotationClient(_client).SendMetaAsync(
             Opcode.VaultCreate,
             ProtocolJson.Serialize(message, ProtocolJsonContext.Default.VaultCreateMessage),
-            cancellationToken).ConfigureAwait(false);
-
-        Frame response = await _client.ReceiveApplicationAsync(cancellationToken).ConfigureAwait(false);
-        if (response.Opcode == Opcode.Error)
-        {
-            SyncClient.ThrowError(response);
-        }
-
-        if (response.Opcode != Opcode.VaultMeta)
-        {
-            throw new SyncException("PROTO", $"unexpected opcode {response.Opcode} during VAULT_CREATE.");
-        }
-
-        return ProtocolJson.Deserialize(response.Payload, ProtocolJsonContext.Default.VaultMetaMessage);
+            cancellationToken);
     }
 }

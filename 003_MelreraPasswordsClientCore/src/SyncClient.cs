@@ -478,7 +478,7 @@ public sealed class SyncClient : IAsyncDisposable
             string.IsNullOrEmpty(fail.Message) ? "AUTH_FAIL." : fail.Message);
     }
 
-    internal static void ThrowError(Frame frame)
+    private static void ThrowError(Frame frame)
     {
         ErrorMessage error = ProtocolJson.Deserialize(frame.Payload, ProtocolJsonContext.Default.ErrorMessage);
         throw new SyncException(

@@ -221,17 +221,9 @@ public sealed class VaultImportExport : IDisposable
     {
         ArgumentNullException.ThrowIfNull(passphrase);
         var items = new List<ExternalCredential>();
-        foreach (var vault in Vaults())
+        foreach (var (vault, dek) in OpenVaults())
         {
-            if (!TryOpenDek(vault, out var dek))
-            {
-                continue;
-            }
-
-            using (dek)
-            {
-                items.AddRange(LiveItems(vault.VaultId).Select(row => Read(row, dek)));
-            }
+            items.AddRange(LiveItems(vault.VaultId).Select(row => Read(row, dek)));
         }
 
         var plain = ExternalVaultFormat.Write(items, kind);
@@ -289,30 +281,22 @@ public sealed class VaultImportExport : IDisposable
     {
         ArgumentException.ThrowIfNullOrEmpty(canonical);
         var hits = new List<VaultFillHit>();
-        foreach (var vault in Vaults())
+        foreach (var (vault, dek) in OpenVaults())
         {
-            if (!TryOpenDek(vault, out var dek))
+            var fingerprint = Fingerprint(dek, vault.VaultId, canonical);
+            foreach (var row in LiveItems(vault.VaultId).Where(r => fingerprint.AsSpan().SequenceEqual(r.AppFingerprint)))
             {
-                continue;
-            }
-
-            using (dek)
-            {
-                var fingerprint = Fingerprint(dek, vault.VaultId, canonical);
-                foreach (var row in LiveItems(vault.VaultId).Where(r => fingerprint.AsSpan().SequenceEqual(r.AppFingerprint)))
+                using var plain = Open(row, dek);
+                var fields = ItemMetadata.Read(plain.MetadataJson);
+                hits.Add(new VaultFillHit
                 {
-                    using var plain = Open(row, dek);
-                    var fields = ItemMetadata.Read(plain.MetadataJson);
-                    hits.Add(new VaultFillHit
-                    {
-                        ItemId = row.ItemId,
-                        VaultId = vault.VaultId,
-                        Title = fields.Title,
-                        Username = fields.Username,
-                        Canonical = canonical,
-                        HasTotp = plain.TotpSecret.Length > 0
-                    });
-                }
+                    ItemId = row.ItemId,
+                    VaultId = vault.VaultId,
+                    Title = fields.Title,
+                    Username = fields.Username,
+                    Canonical = canonical,
+                    HasTotp = plain.TotpSecret.Length > 0
+                });
             }
         }
 
@@ -473,6 +457,21 @@ public sealed class VaultImportExport : IDisposable
 
         var publicKey = IdentityKeys.X25519PublicFromSecret(_identityX25519.ReadOnlySpan);
         return VaultDek.UnwrapForMember(vault.DekWrap, publicKey, _identityX25519, epoch, vault.VaultId);
+    }
+
+    /// <summary>Each vault this account can open, with its DEK, disposed once the loop moves on.</summary>
+    private IEnumerable<(VaultRow Vault, SecureBuffer Dek)> OpenVaults()
+    {
+        foreach (var vault in Vaults())
+        {
+            if (TryOpenDek(vault, out var dek))
+            {
+                using (dek)
+                {
+                    yield return (vault, dek);
+                }
+            }
+        }
     }
 
     private bool TryOpenDek(VaultRow vault, out SecureBuffer dek)
