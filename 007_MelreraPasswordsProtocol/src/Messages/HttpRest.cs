@@ -443,6 +443,8 @@ public sealed class DirectoryUserDto
 {
     public Guid Id { get; set; }
     public string Username { get; set; } = "";
+    /// <summary>The account's identity X25519 public key, which a share wraps the vault key to.</summary>
+    public byte[] PublicKey { get; set; } = [];
 }
 
 public sealed class VaultMembersResponse
