@@ -30,7 +30,11 @@ public sealed class HistoryRestoreSink : IHistoryRestoreSink
         ArgumentNullException.ThrowIfNull(op);
         if (_client is not null)
         {
-            await _client.PushAsync([op], cancellationToken);
+            // A restore that lost to a newer head on the server is not applied over it.
+            if ((await _client.PushAsync([op], cancellationToken)).Conflicts.Count > 0)
+            {
+                throw new SyncException(ErrorCodes.Conflict, "The item changed on the server; restore from its newest version.");
+            }
         }
         else
         {

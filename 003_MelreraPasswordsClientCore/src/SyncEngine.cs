@@ -344,6 +344,13 @@ public sealed class SyncEngine
             }
 
             _db.DeletePendingOp(op.OpId);
+            // An op that lost a conflict is answered but not kept: the winner becomes the head.
+            if (ack.Conflicts.Find(c => c.OpId == op.OpId) is { } conflict)
+            {
+                ApplyConflictWinner(op, conflict);
+                continue;
+            }
+
             // Acknowledged ops are written into local version and head tables, stamped with local
             // time, not a server time.
             ApplyLocalOp(op);
@@ -414,6 +421,28 @@ public sealed class SyncEngine
             Envelope = op.Envelope,
             Deleted = op.Deleted || op.Kind == "item_delete",
             UpdatedAt = serverTs
+        });
+    }
+
+    /// <summary>
+    /// The server's winning version becomes the local head: as a pull stored it, or else from the
+    /// conflict's envelope with the op's other fields.
+    /// </summary>
+    private void ApplyConflictWinner(SyncOp op, SyncConflict conflict)
+    {
+        ItemVersionRow? winner = _db.ListItemVersions(conflict.ItemId)
+            .FirstOrDefault(v => v.VersionId == conflict.WinningVersionId);
+        _db.UpsertItem(new ItemRow
+        {
+            ItemId = conflict.ItemId,
+            VaultId = op.VaultId,
+            VersionId = conflict.WinningVersionId,
+            AppFingerprint = winner?.AppFingerprint ?? op.AppFingerprint,
+            AccountKey = winner is null ? op.AccountKey : winner.AccountKey,
+            Epoch = winner?.Epoch ?? op.Epoch,
+            Envelope = winner?.Envelope ?? conflict.WinningEnvelope,
+            Deleted = winner?.Deleted ?? false,
+            UpdatedAt = winner?.ServerTs ?? DateTimeOffset.UtcNow
         });
     }
 

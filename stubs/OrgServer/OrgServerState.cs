@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Melrera.Passwords.Crypto;
 using Melrera.Passwords.Protocol.Messages;
+using Melrera.Passwords.Shared;
 
 namespace Melrera.Passwords.Stubs.OrgServer;
 
@@ -20,6 +21,43 @@ public sealed class OrgServerState
 
     /// <summary>Access (session) tokens in force, each naming the user and device it was issued to.</summary>
     public ConcurrentDictionary<string, (Guid UserId, Guid DeviceId)> AccessTokens { get; } = new();
+
+    /// <summary>The vaults the sync socket serves, by id; every read and change holds its lock.</summary>
+    public Dictionary<Guid, ServerVault> Vaults { get; } = new();
+
+    /// <summary>Signs the release manifests that UPDATE_AVAILABLE carries.</summary>
+    public Ed25519KeyPair ReleaseSigningKeys { get; } = IdentityKeys.GenerateEd25519();
+
+    /// <summary>The client release offered to older clients after AUTH_OK; null until one is published.</summary>
+    public ClientReleaseManifest? Release { get; private set; }
+
+    /// <summary>The published release's package, served at <c>/v1/updates/client/package</c>.</summary>
+    public byte[] ReleasePackage { get; private set; } = [];
+
+    /// <summary>Raised (by the session that wrote it) when a push moved a vault, for the other live sessions.</summary>
+    public event EventHandler<VaultMetaMessage>? VaultChanged;
+
+    public void NotifyVaultChanged(object session, VaultMetaMessage change) => VaultChanged?.Invoke(session, change);
+
+    /// <summary>Raised with each published release, for the live sync sessions to offer it.</summary>
+    public event Action<ClientReleaseManifest>? ReleasePublished;
+
+    /// <summary>Publishes <paramref name="package"/> as client <paramref name="version"/>, its manifest signed.</summary>
+    public void PublishRelease(string version, byte[] package)
+    {
+        var sha256 = SHA256.HashData(package);
+        ReleasePackage = package;
+        Release = new ClientReleaseManifest
+        {
+            Version = version,
+            Sha256 = sha256,
+            Size = package.Length,
+            MinVersion = "",
+            ManifestSig = IdentityKeys.Sign(ReleaseSigningKeys.SecretKey, ClientReleaseSigning.ManifestBytes(version, sha256, false, "")),
+            PublishedAt = DateTimeOffset.UtcNow,
+        };
+        ReleasePublished?.Invoke(Release);
+    }
 
     /// <summary>Stores the account under the client's user id; null when that id is empty or taken.</summary>
     public RegisterResponse? Register(RegisterRequest request)

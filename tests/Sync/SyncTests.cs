@@ -1,0 +1,221 @@
+using System.Security.Cryptography;
+using System.Text;
+using Melrera.Passwords.Client.Core;
+using Melrera.Passwords.Client.Core.ImportExport;
+using Melrera.Passwords.Crypto;
+using Melrera.Passwords.Protocol;
+using Melrera.Passwords.Protocol.Messages;
+using Melrera.Passwords.Shared;
+
+namespace Melrera.Passwords.Tests.Sync;
+
+/// <summary>Sync, history, rotation, sharing, escrow and updates against the org server stand-in.</summary>
+public sealed class SyncTests
+{
+    private static ExternalCredential Login(string password) =>
+        new() { Title = "Mail", Username = "ann", Password = password, Url = "https://mail.example.org" };
+
+    [Fact]
+    public async Task TwoDevicesOfOneUserSyncAnItemAndItsDeletion()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (one, two) = await server.TwoDevicesAsync();
+        var changed = new TaskCompletionSource<VaultMetaMessage>();
+        two.Client.VaultChanged += (_, change) => changed.TrySetResult(change);
+
+        var itemId = one.Io.Add(Login("first"));
+        await one.SyncAsync();
+        Assert.Equal(one.PersonalVault, (await changed.Task.WaitAsync(TimeSpan.FromSeconds(10))).VaultId);
+        await two.SyncAsync();
+        Assert.Equal("first", two.Io.ReadCredential(itemId).Password);
+
+        one.Io.Delete(itemId);
+        await one.SyncAsync();
+        await two.SyncAsync();
+        Assert.Throws<InvalidOperationException>(() => two.Io.ReadCredential(itemId));
+    }
+
+    [Fact]
+    public async Task AnEditThatLosesAConflictLeavesTheWinnerAsTheHead()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (one, two) = await server.TwoDevicesAsync();
+        var itemId = one.Io.Add(Login("first"));
+        await one.SyncAsync();
+        await two.SyncAsync();
+
+        one.Io.Update(itemId, Login("one"));
+        two.Io.Update(itemId, Login("two"));
+        await one.SyncAsync();
+        await two.SyncAsync();
+
+        Assert.Equal("one", two.Io.ReadCredential(itemId).Password);
+        Assert.Empty(two.Db.ListPendingOps());
+    }
+
+    [Fact]
+    public async Task TwoUsersSyncATeamVaultBothWays()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (ann, vaultId, bobLayout, bobKey) = await server.TeamAsync();
+        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "bob@example.org", Permissions.Write);
+        var annItem = ann.Io.Add(Login("from ann"), vaultId);
+        await ann.SyncAsync();
+
+        var bob = await server.ConnectAsync(bobLayout, bobKey);
+        await bob.SyncAsync();
+        Assert.Equal("from ann", bob.Io.ReadCredential(annItem).Password);
+        var bobItem = bob.Io.Add(Login("from bob"), vaultId);
+        await bob.SyncAsync();
+        await ann.SyncAsync();
+        Assert.Equal("from bob", ann.Io.ReadCredential(bobItem).Password);
+    }
+
+    [Fact]
+    public async Task ShareGrantsAMemberTheTeamVaultAndRevokeRemovesIt()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (ann, vaultId, bobLayout, bobKey) = await server.TeamAsync();
+        Assert.Equal(
+            ["ann@example.org", "bob@example.org"],
+            (await ann.Sharing.ListDirectoryUsersAsync()).Select(u => u.Username).Order());
+        var nobody = await Assert.ThrowsAsync<SyncException>(() =>
+            ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "eve@example.org", Permissions.Read));
+        Assert.Equal("NOT_FOUND", nobody.Code);
+
+        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "BOB@example.org", Permissions.Read);
+        Assert.Equal(
+            [("ann@example.org", "owner"), ("bob@example.org", "read")],
+            (await ann.Sharing.ListMembersAsync(vaultId)).Select(m => (m.Username, m.Role)).Order());
+        var bob = await server.ConnectAsync(bobLayout, bobKey);
+        await bob.SyncAsync();
+        Assert.Contains(bob.Io.ListVaultsForUi(), v => v.VaultId == vaultId && v.Role == Permissions.Read);
+        var readOnly = await Assert.ThrowsAsync<SyncException>(() => bob.Sharing.RevokeMemberAsync(vaultId, ann.Unlock.UserId));
+        Assert.Equal("FORBIDDEN", readOnly.Code);
+
+        await ann.Sharing.RevokeMemberAsync(vaultId, bobLayout.UserId);
+        Assert.DoesNotContain(await ann.Sharing.ListMembersAsync(vaultId), m => m.UserId == bobLayout.UserId);
+        var refused = await Assert.ThrowsAsync<SyncException>(() => bob.Client.PullAsync([new VaultCursor { VaultId = vaultId }]));
+        Assert.Equal("FORBIDDEN", refused.Code);
+    }
+
+    [Fact]
+    public async Task HistoryReturnsEarlierVersionsAndARestoreApplies()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (one, two) = await server.TwoDevicesAsync();
+        var itemId = one.Io.Add(Login("first"));
+        one.Io.Update(itemId, Login("second"));
+        await one.SyncAsync();
+
+        var head = one.Db.ListItems(one.PersonalVault).Single(i => i.ItemId == itemId);
+        var page = await new HistoryClient(one.Client).QueryAsync(one.PersonalVault, head.AppFingerprint, head.AccountKey);
+        Assert.Equal(head.VersionId, page.Versions[0].VersionId);
+        Assert.Equal(2, page.Versions.Count);
+        var sink = new HistoryRestoreSink(one.Db, one.Client);
+        var stale = HistoryClient.CreateRestoreOp(one.PersonalVault, page.Versions[1], page.Versions[1].VersionId);
+        Assert.Equal("CONFLICT", (await Assert.ThrowsAsync<SyncException>(() => sink.RestoreAsync(stale))).Code);
+        Assert.Equal("second", one.Io.ReadCredential(itemId).Password);
+        await sink.RestoreAsync(HistoryClient.CreateRestoreOp(one.PersonalVault, page.Versions[1], head.VersionId));
+        Assert.Equal("first", one.Io.ReadCredential(itemId).Password);
+        await two.SyncAsync();
+        Assert.Equal("first", two.Io.ReadCredential(itemId).Password);
+    }
+
+    [Fact]
+    public async Task AKeyRotationCompletesAndOldVersionsStillOpen()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (ann, vaultId, _, _) = await server.TeamAsync();
+        var itemId = ann.Io.Add(Login("first"), vaultId);
+        var firstVersion = ann.Db.ListItems(vaultId).Single().VersionId;
+        ann.Io.Update(itemId, Login("second"));
+        await ann.SyncAsync();
+
+        Assert.True(ann.Unlock.TryCopyTeamDek(vaultId, out var oldDek, out var epoch));
+        using var _ = oldDek;
+        using var newDek = VaultDek.Generate();
+        var me = (await ann.Sharing.ListDirectoryUsersAsync()).Single(u => u.Id == ann.Unlock.UserId);
+        MemberWrap[] wraps = [new() { UserId = me.Id, Wrap = VaultDek.WrapForMember(newDek, me.PublicKey, 2, vaultId, me.Id) }];
+        var versions = ann.Db.ListItemVersions(itemId).Select(v => new RotationSourceVersion
+        {
+            VersionId = v.VersionId, ItemId = v.ItemId, AppFingerprint = v.AppFingerprint, AccountKey = v.AccountKey, Envelope = v.Envelope
+        }).ToList();
+        var rotation = new RotationClient(ann.Client);
+
+        // A commit over other rows than those staged is refused; the aborted vault stays at epoch 1.
+        var begun = await rotation.BeginAsync(new VaultRotateBeginMessage { VaultId = vaultId, FromEpoch = 1, ToEpoch = 2 });
+        var mismatch = await Assert.ThrowsAsync<SyncException>(() =>
+            rotation.CommitAsync(new VaultRotateCommitMessage { RotationId = begun.RotationId, StagedHash = new byte[32], Wraps = [.. wraps] }));
+        Assert.Equal("STAGED_HASH_MISMATCH", mismatch.Code);
+        Assert.Equal(1, (await rotation.AbortAsync(new VaultRotateAbortMessage { VaultId = vaultId, RotationId = begun.RotationId })).Epoch);
+
+        var meta = await rotation.RotateAsync(vaultId, epoch, 2, oldDek, newDek, versions, wraps);
+        Assert.Equal((VaultMetaReasons.Rotated, 2), (meta.Reason, meta.Epoch));
+        await ann.SyncAsync();
+        Assert.Equal("second", ann.Io.ReadCredential(itemId).Password);
+
+        var head = ann.Db.ListItems(vaultId).Single();
+        var page = await new HistoryClient(ann.Client).QueryAsync(vaultId, head.AppFingerprint, head.AccountKey);
+        var first = page.Versions.Single(v => v.VersionId == firstVersion);
+        using var plain = CipherEnvelope.Open(newDek, first.Envelope, Aad.Build(Aad.Item, itemId, 2, vaultId));
+        using var item = ItemPlaintext.Open(plain);
+        Assert.Equal("first", Encoding.UTF8.GetString(item.Password.ReadOnlySpan));
+    }
+
+    [Theory]
+    [InlineData("identity", "BAD_SIG")]
+    [InlineData("device", "BAD_SIG")]
+    [InlineData("token", "BAD_TOKEN")]
+    public async Task AHandshakeWithAWrongKeyOrTokenIsRefused(string wrong, string code)
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (layout, recoveryKey) = await server.RegisterAsync("ann@example.org");
+        using var unlock = server.Unlock(layout, recoveryKey);
+        Assert.True(unlock.TryCopySyncKeys(out var deviceId, out var identitySk, out var deviceSk));
+        using var other = IdentityKeys.GenerateEd25519();
+        var token = wrong == "token" ? "forged"u8.ToArray() : server.Token(layout.UserId, deviceId);
+
+        var refused = await Assert.ThrowsAsync<SyncException>(() => SyncClient.ConnectAsync(
+            server.WsUri, token, layout.UserId, deviceId,
+            wrong == "identity" ? other.SecretKey : identitySk, wrong == "device" ? other.SecretKey : deviceSk));
+        Assert.Equal(code, refused.Code);
+        identitySk.Dispose();
+        deviceSk.Dispose();
+    }
+
+    [Fact]
+    public async Task ARecoveryEscrowUploadReachesTheServer()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (layout, recoveryKey) = await server.RegisterAsync("ann@example.org");
+        var account = server.State.Accounts[layout.UserId];
+        account.RecoveryEscrow = null;
+
+        // After a recovery-key unlock the app uploads the key, fetching the escrow key from /v1/help.
+        using var key = SecureBuffer.CopyFrom(recoveryKey);
+        await RecoveryEscrowClient.TryUploadAsync(server.Origin, layout.UserId, key, escrowPublicKey: null);
+
+        var escrow = server.State.EscrowKeys;
+        using var opened = RecoveryEscrow.Open(account.RecoveryEscrow, escrow.PublicKey, escrow.SecretKey, layout.UserId);
+        Assert.Equal(recoveryKey, opened.ReadOnlySpan.ToArray());
+    }
+
+    [Fact]
+    public async Task APublishedReleaseIsOfferedToALiveClientWithItsPackage()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (layout, recoveryKey) = await server.RegisterAsync("ann@example.org");
+        var ann = await server.ConnectAsync(layout, recoveryKey);
+        var offered = new TaskCompletionSource<ClientUpdateAvailableMessage>();
+        ann.Client.UpdateAvailable += (_, update) => offered.TrySetResult(update);
+
+        server.State.PublishRelease("999.0.0", "msi bytes"u8.ToArray());
+        var update = await offered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("999.0.0", update.Version);
+        Assert.True(IdentityKeys.Verify(server.State.ReleaseSigningKeys.PublicKey,
+            ClientReleaseSigning.ManifestBytes(update.Version, update.Sha256, update.Mandatory, update.MinVersion ?? ""), update.ManifestSig));
+        using var http = new HttpClient();
+        Assert.Equal(update.Sha256, SHA256.HashData(await http.GetByteArrayAsync(server.Origin + update.PackageUrl)));
+    }
+}
