@@ -311,7 +311,9 @@ internal sealed class AppShell : IDisposable
                 new VaultFillHandler(
                     () => _unlock,
                     () => _items?.SelectedVault?.VaultId,
-                    onBrowserSaveCompleted: RefreshAfterBrowserSave),
+                    onSaved: RefreshAfterBrowserSave,
+                    // The host has already confirmed the save or generate through the overlay.
+                    confirm: _ => true),
                 watchLoginFieldsEnabled: ClientSettings.Load().WatchLoginFieldsEnabled,
                 clipboard: new GuardFillClipboard());
         }
@@ -400,7 +402,7 @@ internal sealed class AppShell : IDisposable
         else
         {
             // A core-side lock also stops sync so it does not run against a locked vault.
-            if (_sync is { Status.State: not SyncConnectionState.Disabled })
+            if (_sync is { Status.State: not SyncConnectionState.Offline })
                 _sync.Stop();
             // Only the vault view is replaced; help or settings stay open over a locked vault
             // until closed.
@@ -486,7 +488,7 @@ internal sealed class AppShell : IDisposable
         try
         {
             var entra = new EntraUnlock();
-            var interactive = await entra.AcquireTokenInteractiveAsync(entraOptions).ConfigureAwait(true);
+            var interactive = await entra.AcquireTokenInteractiveAsync(entraOptions, CancellationToken.None).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(interactive.IdToken))
             {
                 MessageBox.Show("Microsoft sign-in did not return an ID token.", "SecurePassword", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -24,7 +24,7 @@ internal static class ItemListSession
         // then loads from the unlock service.
         if (current is null)
         {
-            item = new ItemListViewModel(commands: null);
+            item = new ItemListViewModel(clipboard: new WpfClipboard());
             wire(item);
             item.Reload(unlock);
         }

@@ -2,6 +2,7 @@ using Melrera.Passwords.Client.Autofill;
 using Melrera.Passwords.Client.Core;
 using Melrera.Passwords.Client.Core.ImportExport;
 using Melrera.Passwords.Shared;
+using ApplicationIdentity = Melrera.Passwords.Shared.ApplicationIdentity;
 
 namespace Melrera.Passwords.Client.App.Services;
 

@@ -339,7 +339,7 @@ public sealed class FirstRunViewModel : ViewModelBase
         try
         {
             var identity = await _entraAuth
-                .AcquireTokenInteractiveAsync(entraOptions)
+                .AcquireTokenInteractiveAsync(entraOptions, CancellationToken.None)
                 .ConfigureAwait(true);
             // A result without an ID token leaves any earlier sign-in in place. The token alone
             // decides IsEntraSignedIn.

@@ -183,7 +183,7 @@ public sealed class HistoryViewModel : ViewModelBase
         try
         {
             var page = await client
-                .QueryAsync(VaultId, _appFingerprint, AccountKey, cursorVersionId: null, limit: HistoryPageLimit, cancellationToken)
+                .QueryAsync(VaultId, _appFingerprint, AccountKey, beforeVersionId: null, limit: HistoryPageLimit, cancellationToken)
                 .ConfigureAwait(true);
             LoadPage(page);
         }

@@ -223,7 +223,7 @@ public sealed class ItemListViewModel : ViewModelBase
             return;
         }
 
-        if (status.State == SyncConnectionState.Synced)
+        if (status.State == SyncConnectionState.Online)
         {
             // Once synced, the footer line is cleared only if it repeats the tooltip or is an
             // earlier "Cannot sync" error. Results from copy, import or export stay.

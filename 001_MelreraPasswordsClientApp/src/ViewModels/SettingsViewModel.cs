@@ -202,7 +202,7 @@ public sealed class SettingsViewModel : ViewModelBase
         ((DelegateCommand)DisableEntraCommand).RaiseCanExecuteChanged();
         try
         {
-            await _unlock.EnrollEntraUnlockAsync(forceSignIn: true).ConfigureAwait(true);
+            await _unlock.EnrollEntraUnlockAsync(interactive: true).ConfigureAwait(true);
             StatusMessage = "Entra unlock enrolled on this PC.";
             // The Can* properties are computed, so bindings re-read them only after these raises.
             Raise(nameof(CanEnrollEntra));

@@ -216,7 +216,7 @@ public sealed class UnlockViewModel : ViewModelBase
                 _unlock.UserId,
                 recoveryKey,
                 settings.EscrowPublicKey,
-                ct: ct).ConfigureAwait(true);
+                cancellationToken: ct).ConfigureAwait(true);
         }
         catch
         {

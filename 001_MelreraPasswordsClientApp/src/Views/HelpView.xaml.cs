@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Melrera.Passwords.Client.App.Views;
+
+public partial class HelpView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this class adds no code of its own.
+    /// </summary>
+    public HelpView()
+    {
+        InitializeComponent();
+    }
+}
