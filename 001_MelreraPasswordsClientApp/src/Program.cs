@@ -26,9 +26,9 @@ internal static class Program
         using var shell = new AppShell(window);
         using var tray = TrayIconHost.TryCreate(
             window,
-            () => shell.LockVault(LockReason.ManualLock),
-            shell.ShowIntegrationHelp,
-            shell.ShowSettings,
+            () => shell.LockVault(LockReason.Explicit),
+            () => { shell.ShowIntegrationHelp(); window.RestoreFromTray(); },
+            () => { shell.ShowSettings(); window.RestoreFromTray(); },
             app.Shutdown);
         // With a tray icon, closing the window hides it and Exit in the tray menu ends the app.
         app.ShutdownMode = tray is null ? ShutdownMode.OnMainWindowClose : ShutdownMode.OnExplicitShutdown;

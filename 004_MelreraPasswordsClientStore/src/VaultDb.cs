@@ -121,6 +121,8 @@ public sealed class VaultDb : IDisposable
 
     public void DeletePendingOp(Guid opId) => Execute("DELETE FROM pending_ops WHERE op_id = $p0;", opId);
 
+    public string? GetMeta(string key) => Query(r => r.GetString(0), "SELECT v FROM meta WHERE k = $p0;", key).FirstOrDefault();
+
     public void SetMeta(string key, string value) => Upsert("meta", "k, v", key, value);
 
     public void DeleteMeta(string key) => Execute("DELETE FROM meta WHERE k = $p0;", key);

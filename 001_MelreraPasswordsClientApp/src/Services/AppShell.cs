@@ -47,7 +47,7 @@ internal sealed class AppShell : IDisposable
         _overlay = overlay ?? new OverlayWindow();
 
         // These handlers run for the shell's whole lifetime and are not unsubscribed in Dispose.
-        _window.LockRequested += (_, _) => LockVault(LockReason.ManualLock);
+        _window.LockRequested += (_, _) => LockVault(LockReason.Explicit);
         _window.PreviewMouseDown += (_, _) => _idle?.RecordActivity();
         _window.PreviewKeyDown += (_, _) => _idle?.RecordActivity();
         // The one-second poll both feeds system-wide input into the idle lock and notices locks
@@ -286,7 +286,7 @@ internal sealed class AppShell : IDisposable
 
     private void WireItemList(ItemListViewModel items)
     {
-        items.LockRequested += (_, _) => LockVault(LockReason.ManualLock);
+        items.LockRequested += (_, _) => LockVault(LockReason.Explicit);
         items.HistoryRequested += (_, item) => ShowHistory(item);
         items.MembersRequested += (_, vault) => ShowMembers(vault);
         items.HelpRequested += (_, _) => ShowHelp(() => ShowVault());

@@ -15,7 +15,7 @@ internal sealed class GuardFillClipboard : IFillClipboard, IDisposable
     /// The guard is owned here and released only through Dispose, so this adapter must be disposed
     /// with the app.
     /// </summary>
-    private readonly ClipboardGuard _guard = new();
+    private readonly ClipboardGuard _guard = new(new WpfClipboard());
 
     /// <summary>
     /// Pass-through: the clear timing and the check that the value is unchanged both live in the

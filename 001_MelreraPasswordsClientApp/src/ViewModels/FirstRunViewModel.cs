@@ -535,7 +535,7 @@ public sealed class FirstRunViewModel : ViewModelBase
 
         try
         {
-            using var guard = new ClipboardGuard();
+            using var guard = new ClipboardGuard(new WpfClipboard());
             // Spaces from the grouped display are stripped, so the pasted key is plain hex.
             guard.Copy(RecoveryKeyDisplay.Replace(" ", "", StringComparison.Ordinal), TimeSpan.FromMinutes(1));
             StatusMessage = "Recovery key copied. It will clear from the clipboard in one minute.";

@@ -27,7 +27,7 @@ public partial class ItemEditorDialog : Window
     private readonly string _preservedTags = "";
     private readonly IReadOnlyDictionary<string, string> _preservedCustom =
         ItemMetadata.EmptyCustom;
-    private readonly ClipboardGuard _clipboard = new();
+    private readonly ClipboardGuard _clipboard = new(new Services.WpfClipboard());
 
     public ItemEditorDialog(
         IReadOnlyList<VaultChoice> vaults,
