@@ -381,6 +381,10 @@ public sealed class SyncEngine
                     // vault id takes priority.
                     ApplyDekWrap(evt.VaultId ?? catchup.VaultId, evt);
                     break;
+                case "revoked":
+                    // Access removed: the vault and its key material leave this device.
+                    _db.DeleteVault(evt.VaultId ?? catchup.VaultId);
+                    break;
             }
         }
 

@@ -68,6 +68,13 @@ public sealed class ServerVault
         }
     }
 
+    /// <summary>The last removal of a former member, told again on each of its pulls; null if it never was one.</summary>
+    public CatchupEvent? Revocation(Guid userId)
+    {
+        var index = Log.FindLastIndex(e => e.Kind == CatchupEventKinds.Revoked && e.MemberId == userId);
+        return index < 0 ? null : new CatchupEvent { Revision = (ulong)index + 1, Kind = CatchupEventKinds.Revoked, VaultId = VaultId };
+    }
+
     /// <summary>A rotation between BEGIN and COMMIT or ABORT, with the rows staged so far.</summary>
     public sealed class Rotation
     {

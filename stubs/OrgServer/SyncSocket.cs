@@ -314,10 +314,14 @@ internal sealed class SyncSocket
         {
             foreach (var cursor in pull.Cursors.Where(c => c.VaultId != Guid.Empty).DistinctBy(c => c.VaultId))
             {
-                // A vault the server has not been told of yet has nothing to catch up.
-                var vault = _state.Vaults.ContainsKey(cursor.VaultId) ? Member(cursor.VaultId) : null;
+                // A vault the server has not been told of yet has nothing to catch up; a former member
+                // is told again that it was removed, and sees nothing else.
+                var vault = _state.Vaults.GetValueOrDefault(cursor.VaultId);
+                var events = vault is null ? []
+                    : vault.Members.ContainsKey(_userId) ? vault.EventsAfter(cursor.Revision, _userId)
+                    : [vault.Revocation(_userId) ?? throw new SyncException(ErrorCodes.Forbidden, $"Not allowed on vault {vault.VaultId}.")];
                 var from = cursor.Revision;
-                foreach (var chunk in (vault?.EventsAfter(from, _userId) ?? []).Chunk(ProtocolConstants.MaxCatchupEvents))
+                foreach (var chunk in events.Chunk(ProtocolConstants.MaxCatchupEvents))
                 {
                     frames.Add(new SyncCatchupMessage { VaultId = cursor.VaultId, FromRevision = from, ThroughRevision = chunk[^1].Revision, Events = [.. chunk] });
                     from = chunk[^1].Revision;

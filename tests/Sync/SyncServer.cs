@@ -80,7 +80,7 @@ public sealed class SyncServer : IAsyncDisposable
         using (identitySk)
         using (deviceSk)
         {
-            var client = await SyncClient.ConnectAsync(WsUri, Token(layout.UserId, deviceId), layout.UserId, deviceId, identitySk, deviceSk);
+            var client = await SyncClient.ConnectAsync(WsUri, Token(layout.UserId, deviceId), layout.UserId, deviceId, identitySk!, deviceSk!);
             var device = new SyncDevice(unlock, client, new SharingClient(client, Origin));
             _devices.Add(device);
             return device;
@@ -126,7 +126,7 @@ public sealed class SyncDevice(UnlockService unlock, SyncClient client, SharingC
     public UnlockService Unlock { get; } = unlock;
     public SyncClient Client { get; } = client;
     public SharingClient Sharing { get; } = sharing;
-    public VaultImportExport Io { get; } = unlock.CreateImportExport();
+    public VaultImportExport Io { get; } = unlock.CreateImportExport()!;
     public VaultDb Db => Unlock.Vault;
 
     public Guid PersonalVault => Io.ListVaultsForUi().Single(v => v.Kind == "personal").VaultId;

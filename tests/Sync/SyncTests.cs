@@ -95,8 +95,10 @@ public sealed class SyncTests
 
         await ann.Sharing.RevokeMemberAsync(vaultId, bobLayout.UserId);
         Assert.DoesNotContain(await ann.Sharing.ListMembersAsync(vaultId), m => m.UserId == bobLayout.UserId);
-        var refused = await Assert.ThrowsAsync<SyncException>(() => bob.Client.PullAsync([new VaultCursor { VaultId = vaultId }]));
-        Assert.Equal("FORBIDDEN", refused.Code);
+        await bob.SyncAsync();
+        Assert.DoesNotContain(bob.Io.ListVaultsForUi(), v => v.VaultId == vaultId);
+        var bobAgain = await server.ConnectAsync(bobLayout, bobKey);
+        Assert.DoesNotContain(bobAgain.Client.AuthOk.DekWraps, w => w.VaultId == vaultId);
     }
 
     [Fact]
@@ -150,7 +152,7 @@ public sealed class SyncTests
         Assert.Equal("STAGED_HASH_MISMATCH", mismatch.Code);
         Assert.Equal(1, (await rotation.AbortAsync(new VaultRotateAbortMessage { VaultId = vaultId, RotationId = begun.RotationId })).Epoch);
 
-        var meta = await rotation.RotateAsync(vaultId, epoch, 2, oldDek, newDek, versions, wraps);
+        var meta = await rotation.RotateAsync(vaultId, epoch, 2, oldDek!, newDek, versions, wraps);
         Assert.Equal((VaultMetaReasons.Rotated, 2), (meta.Reason, meta.Epoch));
         await ann.SyncAsync();
         Assert.Equal("second", ann.Io.ReadCredential(itemId).Password);
@@ -178,10 +180,10 @@ public sealed class SyncTests
 
         var refused = await Assert.ThrowsAsync<SyncException>(() => SyncClient.ConnectAsync(
             server.WsUri, token, layout.UserId, deviceId,
-            wrong == "identity" ? other.SecretKey : identitySk, wrong == "device" ? other.SecretKey : deviceSk));
+            wrong == "identity" ? other.SecretKey : identitySk!, wrong == "device" ? other.SecretKey : deviceSk!));
         Assert.Equal(code, refused.Code);
-        identitySk.Dispose();
-        deviceSk.Dispose();
+        identitySk?.Dispose();
+        deviceSk?.Dispose();
     }
 
     [Fact]
