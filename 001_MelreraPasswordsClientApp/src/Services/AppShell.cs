@@ -354,6 +354,7 @@ internal sealed class AppShell : IDisposable
             return;
         }
 
+        var io = _unlock.CreateImportExport();
         var vm = new HistoryViewModel(
             item.Role,
             item.VaultId,
@@ -362,10 +363,16 @@ internal sealed class AppShell : IDisposable
             item.AccountKey,
             item.VersionId,
             item.Epoch,
-            new HistoryRestoreSink(_unlock.Vault));
+            new HistoryRestoreSink(_unlock.Vault),
+            (itemId, epoch, envelope) => io?.TryOpenVersion(item.VaultId, itemId, epoch, envelope));
         vm.LoadLocal(_unlock.Vault);
-        vm.CloseRequested += (_, _) => ShowVault();
+        vm.CloseRequested += (_, _) =>
+        {
+            io?.Dispose();
+            ShowVault();
+        };
         _window.ShowHistory(vm);
+        _ = _sync?.LoadHistoryAsync(vm);
     }
 
     private void ShowMembers(TeamVaultTarget vault)

@@ -93,6 +93,24 @@ internal sealed class SyncSessionHost : IDisposable
     public Task RevokeMemberAsync(IUnlockService unlock, Guid vaultId, Guid userId, CancellationToken cancellationToken = default)
         => WithSharingAsync(sharing => sharing.RevokeMemberAsync(vaultId, userId, cancellationToken), cancellationToken);
 
+    /// <summary>
+    /// Fills <paramref name="history"/> with the server's page over the live connection, taking
+    /// turns with sync as sharing does; stays on the caller's thread. Does nothing while offline.
+    /// </summary>
+    public async Task LoadHistoryAsync(HistoryViewModel history)
+    {
+        await _session.WaitAsync();
+        try
+        {
+            if (_client is { IsConnected: true } client)
+                await history.LoadAsync(new HistoryClient(client));
+        }
+        finally
+        {
+            _session.Release();
+        }
+    }
+
     private async Task<T> WithSharingAsync<T>(Func<SharingClient, Task<T>> call, CancellationToken cancellationToken)
     {
         await _session.WaitAsync(cancellationToken).ConfigureAwait(false);

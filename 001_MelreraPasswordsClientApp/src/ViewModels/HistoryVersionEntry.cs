@@ -105,11 +105,11 @@ public sealed class HistoryVersionEntry
 
     public bool HasDetails => Details.Length > 0;
 
-    public static HistoryVersionEntry FromProtocol(ItemHistoryVersion version)
+    public static HistoryVersionEntry FromProtocol(ItemHistoryVersion version, EnvelopeOpener? open = null)
     {
         ArgumentNullException.ThrowIfNull(version);
 
-        var fields = ReadFields(version.Envelope);
+        var fields = ReadFields(version.Envelope, open?.Invoke(version.ItemId, version.Epoch, version.Envelope));
         return new HistoryVersionEntry
         {
             VersionId = version.VersionId,
@@ -131,11 +131,11 @@ public sealed class HistoryVersionEntry
         };
     }
 
-    public static HistoryVersionEntry FromLocal(ItemVersionRow row)
+    public static HistoryVersionEntry FromLocal(ItemVersionRow row, EnvelopeOpener? open = null)
     {
         ArgumentNullException.ThrowIfNull(row);
 
-        var fields = ReadFields(row.Envelope);
+        var fields = ReadFields(row.Envelope, open?.Invoke(row.ItemId, row.Epoch, row.Envelope));
         // ParentVersionId and Revision are not taken from the local row, so they stay null and 0.
         // ToProtocol will send those values.
         return new HistoryVersionEntry
@@ -157,13 +157,13 @@ public sealed class HistoryVersionEntry
         };
     }
 
-    public static HistoryVersionEntry FromOp(SyncOp op)
+    public static HistoryVersionEntry FromOp(SyncOp op, EnvelopeOpener? open = null)
     {
         ArgumentNullException.ThrowIfNull(op);
 
         // A null envelope becomes an empty array, so ReadFields returns empty fields instead of
         // failing on a null reference.
-        var fields = ReadFields(op.Envelope ?? []);
+        var fields = ReadFields(op.Envelope ?? [], op.Envelope is null ? null : open?.Invoke(op.ItemId ?? Guid.Empty, op.Epoch, op.Envelope));
         // A pending change has no server time yet, so it shows the current time. A missing
         // VersionId or ItemId becomes Guid.Empty, and Revision stays 0.
         return new HistoryVersionEntry
@@ -205,8 +205,18 @@ public sealed class HistoryVersionEntry
         Revision = Revision,
     };
 
-    private static ItemMetadataFields ReadFields(byte[] envelope)
+    /// <summary>Opens a version sealed under its vault key; null when it cannot.</summary>
+    public delegate ItemPlaintext? EnvelopeOpener(Guid itemId, int epoch, byte[] envelope);
+
+    private static ItemMetadataFields ReadFields(byte[] envelope, ItemPlaintext? opened)
     {
+        // A version opened under its vault key is read as it is.
+        if (opened is not null)
+        {
+            using (opened)
+                return ItemMetadata.Read(opened.MetadataJson);
+        }
+
         // Only envelopes whose first byte is 2 are opened. Empty or other envelopes get empty
         // fields, so the list still shows them as "Saved version".
         if (envelope.Length == 0

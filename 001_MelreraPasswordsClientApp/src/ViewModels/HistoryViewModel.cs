@@ -23,6 +23,7 @@ public sealed class HistoryViewModel : ViewModelBase
     private const string PasswordHiddenMask = "••••••••";
 
     private readonly IHistoryRestoreSink? _restore;
+    private readonly HistoryVersionEntry.EnvelopeOpener? _open;
     private readonly byte[] _appFingerprint;
     private HistoryVersionEntry? _selected;
     private bool _passwordRevealed;
@@ -40,7 +41,8 @@ public sealed class HistoryViewModel : ViewModelBase
         byte[]? accountKey = null,
         Guid? currentHeadVersionId = null,
         int epoch = 1,
-        IHistoryRestoreSink? restore = null)
+        IHistoryRestoreSink? restore = null,
+        HistoryVersionEntry.EnvelopeOpener? open = null)
     {
         ArgumentException.ThrowIfNullOrEmpty(role);
         ArgumentNullException.ThrowIfNull(appFingerprint);
@@ -53,6 +55,7 @@ public sealed class HistoryViewModel : ViewModelBase
         _currentHeadVersionId = currentHeadVersionId;
         Epoch = epoch;
         _restore = restore;
+        _open = open;
         // A role that does not parse gives CanWrite false, so restore stays disabled.
         CanWrite = Permissions.TryParse(role, out var vaultRole) && Permissions.CanWrite(vaultRole);
 
@@ -153,7 +156,7 @@ public sealed class HistoryViewModel : ViewModelBase
         Versions.Clear();
         foreach (var v in page.Versions)
         {
-            Versions.Add(HistoryVersionEntry.FromProtocol(v));
+            Versions.Add(HistoryVersionEntry.FromProtocol(v, _open));
         }
         // Selecting the newest entry also resets any revealed password through the Selected
         // setter.
@@ -169,7 +172,7 @@ public sealed class HistoryViewModel : ViewModelBase
         // Sorted by ServerTs descending, so the local path also puts the newest version first.
         foreach (var v in db.ListItemVersions(ItemId).OrderByDescending(v => v.ServerTs))
         {
-            Versions.Add(HistoryVersionEntry.FromLocal(v));
+            Versions.Add(HistoryVersionEntry.FromLocal(v, _open));
         }
         Selected = Versions.Count > 0 ? Versions[0] : null;
         Raise(nameof(IsEmpty));
@@ -216,7 +219,7 @@ public sealed class HistoryViewModel : ViewModelBase
             // A restore is itself a version and becomes the item's new head,
             // so an immediate second restore chains off it.
             _currentHeadVersionId = op.VersionId;
-            var appended = HistoryVersionEntry.FromOp(op);
+            var appended = HistoryVersionEntry.FromOp(op, _open);
             // Inserting at index 0 keeps the list newest first.
             Versions.Insert(0, appended);
             Selected = appended;
@@ -235,12 +238,19 @@ public sealed class HistoryViewModel : ViewModelBase
     public void RevealPassword()
     {
         if (Selected is null) return;
-        PasswordDisplay = TryReadPassword(Selected.Envelope);
+        PasswordDisplay = TryReadPassword(Selected.Envelope, _open?.Invoke(Selected.ItemId, Selected.Epoch, Selected.Envelope));
         PasswordRevealed = true;
     }
 
-    private static string TryReadPassword(byte[] envelope)
+    private static string TryReadPassword(byte[] envelope, ItemPlaintext? opened)
     {
+        // A version opened under its vault key shows its own password.
+        if (opened is not null)
+        {
+            using (opened)
+                return Encoding.UTF8.GetString(opened.Password.ReadOnlySpan);
+        }
+
         // A version with no per-version secret (v1 envelope or no envelope at all)
         // simply cannot be shown.
         if (envelope.Length == 0 || envelope[0] != 2)

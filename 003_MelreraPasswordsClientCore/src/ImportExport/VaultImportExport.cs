@@ -353,23 +353,37 @@ public sealed class VaultImportExport : IDisposable
     {
         ArgumentNullException.ThrowIfNull(item);
         fields = new ItemMetadataFields();
-        var vault = _db.GetVault(item.VaultId);
-        if (vault is null || !TryOpenDek(vault, out var dek))
+        using var plain = TryOpenVersion(item.VaultId, item.ItemId, item.Epoch, item.Envelope);
+        if (plain is null)
         {
             return false;
+        }
+
+        fields = ItemMetadata.Read(plain.MetadataJson);
+        return true;
+    }
+
+    /// <summary>
+    /// Opens one sealed version of an item, as history holds it, or null when its vault key or
+    /// envelope cannot be opened.
+    /// </summary>
+    public ItemPlaintext? TryOpenVersion(Guid vaultId, Guid itemId, int epoch, byte[] envelope)
+    {
+        var vault = _db.GetVault(vaultId);
+        if (vault is null || !TryOpenDek(vault, out var dek))
+        {
+            return null;
         }
 
         using (dek)
         {
             try
             {
-                using var plain = Open(item, dek);
-                fields = ItemMetadata.Read(plain.MetadataJson);
-                return true;
+                return Open(new ItemRow { ItemId = itemId, VaultId = vaultId, Epoch = epoch, Envelope = envelope }, dek);
             }
             catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or ArgumentException)
             {
-                return false;
+                return null;
             }
         }
     }
