@@ -1,3 +1,4 @@
+// Part of the org server stand-in (stubs/OrgServer; see OrgServerApp.cs): the real server can't be had.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Melrera.Passwords.Crypto;

@@ -1,3 +1,4 @@
+// Part of the org server stand-in (stubs/OrgServer; see OrgServerApp.cs): the real server can't be had.
 namespace Melrera.Passwords.Stubs.OrgServer;
 
 /// <summary>One registered account as the stand-in server keeps it.</summary>

@@ -1,3 +1,4 @@
+// Part of the org server stand-in (stubs/OrgServer; see OrgServerApp.cs): the real server can't be had.
 using Melrera.Passwords.Protocol.Messages;
 
 namespace Melrera.Passwords.Stubs.OrgServer;
