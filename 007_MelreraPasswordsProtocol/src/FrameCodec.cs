@@ -29,13 +29,19 @@ public static class FrameCodec
         else if (appAead is false) effectiveFlags &= unchecked((byte)~0x01);
 
         var buf = new byte[HeaderSize + frame.Payload.Length];
-        buf[0] = frame.ProtoVersion;
-        buf[1] = effectiveFlags;
-        BinaryPrimitives.WriteUInt16LittleEndian(buf.AsSpan(2), (ushort)frame.Opcode);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(4), frame.Seq);
-        BinaryPrimitives.WriteUInt32LittleEndian(buf.AsSpan(8), (uint)frame.Payload.Length);
+        WriteHeader(buf, frame.ProtoVersion, effectiveFlags, frame.Opcode, frame.Seq, frame.Payload.Length);
         frame.Payload.CopyTo(buf.AsSpan(HeaderSize));
         return buf;
+    }
+
+    /// <summary>The 12-byte header as sent: proto, flags, opcode, seq and payload length.</summary>
+    internal static void WriteHeader(Span<byte> buf, byte proto, byte flags, Opcode opcode, uint seq, int payloadLength)
+    {
+        buf[0] = proto;
+        buf[1] = flags;
+        BinaryPrimitives.WriteUInt16LittleEndian(buf[2..], (ushort)opcode);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf[4..], seq);
+        BinaryPrimitives.WriteUInt32LittleEndian(buf[8..], (uint)payloadLength);
     }
 
     // Throws ProtocolException on malformed, truncated or unknown input.

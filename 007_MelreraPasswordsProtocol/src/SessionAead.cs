@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-
 namespace Melrera.Passwords.Protocol;
 
 /// <summary>
@@ -32,16 +30,12 @@ public static class SessionAead
             Aad(frame.ProtoVersion, frame.Flags, frame.Opcode, frame.Seq, frame.Payload.Length, sessionId16));
     }
 
-    // Same layout as FrameCodec.Encode writes, then the session id.
+    // The header as FrameCodec.Encode writes it, then the session id.
     private static byte[] Aad(byte proto, byte flags, Opcode opcode, uint seq, int payloadLength, byte[] sessionId16)
     {
         ArgumentNullException.ThrowIfNull(sessionId16);
         var aad = new byte[FrameCodec.HeaderSize + sessionId16.Length];
-        aad[0] = proto;
-        aad[1] = flags;
-        BinaryPrimitives.WriteUInt16LittleEndian(aad.AsSpan(2), (ushort)opcode);
-        BinaryPrimitives.WriteUInt32LittleEndian(aad.AsSpan(4), seq);
-        BinaryPrimitives.WriteUInt32LittleEndian(aad.AsSpan(8), (uint)payloadLength);
+        FrameCodec.WriteHeader(aad, proto, flags, opcode, seq, payloadLength);
         sessionId16.CopyTo(aad.AsSpan(FrameCodec.HeaderSize));
         return aad;
     }
