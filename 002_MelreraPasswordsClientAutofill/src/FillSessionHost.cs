@@ -244,8 +244,7 @@ public sealed class FillSessionHost : IDisposable
                 if (field is not { IsPassword: true } || field.Hwnd == offered)
                     continue;
                 offered = field.Hwnd;
-                if (field.ProcessId == Environment.ProcessId || _overlay.IsVisible || !_handler.IsUnlocked
-                    || BrowserProcessDenyList.IsDenied(field.Snapshot.ImageName, null, field.WindowClass))
+                if (!field.IsOtherNonBrowserApp || _overlay.IsVisible || !_handler.IsUnlocked)
                     continue;
                 var match = _handler.QueryNative(field.Snapshot).FirstOrDefault();
                 if (match == null)

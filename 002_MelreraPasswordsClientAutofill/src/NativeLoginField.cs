@@ -37,6 +37,10 @@ internal sealed record NativeLoginField(nint Hwnd, bool IsPassword, int ProcessI
             WindowText(top), ClassName(top));
     }
 
+    /// <summary>A field of another program that is not a browser: the only kind filled or captured.</summary>
+    public bool IsOtherNonBrowserApp => ProcessId != Environment.ProcessId
+        && !BrowserProcessDenyList.IsDenied(Snapshot.ImageName, null, WindowClass);
+
     /// <summary>The control's text; empty for another process's password field, which Windows withholds.</summary>
     public string ReadText()
     {
