@@ -7,7 +7,6 @@ using Melrera.Passwords.Protocol;
 using Melrera.Passwords.Protocol.Messages;
 using Melrera.Passwords.Stubs.OrgServer;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Melrera.Passwords.Tests.Core;
@@ -60,11 +59,17 @@ public sealed class AccountRegistrarServerTests : IAsyncLifetime
         Assert.Equal(device.PublicKey, account.DevicePublicKey);
 
         using var skSql = KeyHierarchy.DeriveSkSql(aus, deviceId);
+        string? storedToken;
+        using (var db = VaultDb.Open(result.Layout, skSql))
+        {
+            storedToken = db.GetMeta(MetaKeys.RefreshToken);
+        }
+
         var refresh = new TokenRefreshRequest
         {
             UserId = userId,
             DeviceId = deviceId,
-            RefreshToken = Convert.FromBase64String(ReadMeta(result.Layout, skSql, MetaKeys.RefreshToken))
+            RefreshToken = Convert.FromBase64String(storedToken!)
         };
         using var ok = await http.PostAsJsonAsync("v1/auth/refresh", refresh, ProtocolJsonContext.Default.TokenRefreshRequest);
         Assert.Equal(HttpStatusCode.OK, ok.StatusCode);
@@ -104,18 +109,5 @@ public sealed class AccountRegistrarServerTests : IAsyncLifetime
         _servers.Add(server);
         await server.StartAsync();
         return (server.Urls.Single(), server.Services.GetRequiredService<OrgServerState>());
-    }
-
-    /// <summary>Reads a meta value as any SQLCipher v4 reader would, with the raw SK_SQL.</summary>
-    private static string ReadMeta(UserStoreLayout layout, SecureBuffer skSql, string key)
-    {
-        using var connection = new SqliteConnection($"Data Source={layout.DatabasePath};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = $"PRAGMA cipher = 'sqlcipher'; PRAGMA legacy = 4; PRAGMA key = \"x'{Convert.ToHexString(skSql.ReadOnlySpan)}'\";";
-        command.ExecuteNonQuery();
-        command.CommandText = "SELECT v FROM meta WHERE k = $k;";
-        command.Parameters.AddWithValue("$k", key);
-        return (string)command.ExecuteScalar()!;
     }
 }
