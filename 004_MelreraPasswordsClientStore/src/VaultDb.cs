@@ -75,7 +75,12 @@ public sealed class VaultDb : IDisposable
             row.VaultId, row.Kind, row.NameEnc, row.Epoch, row.DekWrap, row.Revision, row.Role, row.UpdatedAt);
     }
 
-    public void DeleteVault(Guid vaultId) => Execute("DELETE FROM vaults WHERE vault_id = $p0;", vaultId);
+    /// <summary>Removes the vault with its items, item versions and queued ops (a SyncOp's JSON names its vault).</summary>
+    public void DeleteVault(Guid vaultId) => Execute(
+        "DELETE FROM items WHERE vault_id = $p0; DELETE FROM item_versions WHERE vault_id = $p0; "
+        + "DELETE FROM pending_ops WHERE json_extract(CAST(payload AS TEXT), '$.vault_id') = $p1; "
+        + "DELETE FROM vaults WHERE vault_id = $p0;",
+        vaultId, vaultId.ToString());
 
     /// <summary>Every item row of the vault, deleted ones included.</summary>
     public IReadOnlyList<ItemRow> ListItems(Guid vaultId) =>

@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using Melrera.Passwords.Client.Store;
 using Melrera.Passwords.Crypto;
+using Melrera.Passwords.Protocol;
+using Melrera.Passwords.Protocol.Messages;
 using Microsoft.Data.Sqlite;
 
 namespace Melrera.Passwords.Tests.Store;
@@ -35,6 +37,9 @@ public sealed class VaultDbTests : IDisposable
             db.UpsertVault(new VaultRow { VaultId = vault.VaultId, Kind = "personal", UpdatedAt = now });
             db.UpsertVault(vault);
             db.UpsertVault(orphan);
+            db.UpsertItem(new ItemRow { ItemId = Guid.NewGuid(), VaultId = orphan.VaultId, VersionId = Guid.NewGuid(), AppFingerprint = [1], Envelope = [1], UpdatedAt = now });
+            db.UpsertItemVersion(new ItemVersionRow { VersionId = Guid.NewGuid(), ItemId = item.ItemId, VaultId = orphan.VaultId, AppFingerprint = [1], Envelope = [1], ServerTs = now });
+            db.UpsertPendingOp(new PendingOpRow { OpId = Guid.NewGuid(), Payload = ProtocolJson.Serialize(new SyncOp { VaultId = orphan.VaultId }, ProtocolJsonContext.Default.SyncOp), CreatedAt = now });
             db.DeleteVault(orphan.VaultId);
             db.UpsertItem(item);
             db.UpsertItemVersion(version);
