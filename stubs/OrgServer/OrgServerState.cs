@@ -35,7 +35,7 @@ public sealed class OrgServerState
     /// <summary>The published release's package, served at <c>/v1/updates/client/package</c>.</summary>
     public byte[] ReleasePackage { get; private set; } = [];
 
-    /// <summary>Raised (by the session that wrote it) when a push moved a vault, for the other live sessions.</summary>
+    /// <summary>Raised (by the session that wrote it) when a push, share, revoke or rotation commit moved a vault, for the other live sessions.</summary>
     public event EventHandler<VaultMetaMessage>? VaultChanged;
 
     public void NotifyVaultChanged(object session, VaultMetaMessage change) => VaultChanged?.Invoke(session, change);

@@ -54,6 +54,7 @@ internal sealed class SyncSocket
             _state.ReleasePublished += OnReleasePublished;
             _state.VaultChanged += OnVaultChanged;
 
+            var offered = false;
             while (await WsFrameIo.ReceiveMessageAsync(_socket, ct) is { } message)
             {
                 var frame = FrameCodec.Decode(message);
@@ -71,6 +72,14 @@ internal sealed class SyncSocket
                 catch (SyncException ex)
                 {
                     await SendAsync(Opcode.Error, new ErrorMessage { Code = ex.Code, Message = ex.Message }, Json.ErrorMessage, ct);
+                }
+
+                // Offered once the client has made its first request, when it is listening.
+                if (!offered)
+                {
+                    offered = true;
+                    if (_state.Release is { } release)
+                        await OfferAsync(release, ct);
                 }
             }
         }
@@ -159,15 +168,10 @@ internal sealed class SyncSocket
         await WsFrameIo.SendAsync(_socket, Frame.Handshake(Opcode.AuthOk, ProtocolJson.Serialize(ok, Json.AuthOkMessage)), _gate, ct);
         _sessionId16 = Uuid.ToRfc4122(ok.SessionId);
         _clientVersion = hello.ClientVersion ?? "";
-        if (_state.Release is { } release)
-        {
-            await OfferAsync(release, ct);
-        }
-
         return true;
     }
 
-    /// <summary>UPDATE_AVAILABLE for a release newer than the client, at AUTH_OK and when one is published.</summary>
+    /// <summary>UPDATE_AVAILABLE for a release newer than the client, after its first request and when one is published.</summary>
     private async Task OfferAsync(ClientReleaseManifest release, CancellationToken ct)
     {
         if (ProductInfo.IsNewer(release.Version, _clientVersion))
@@ -183,12 +187,13 @@ internal sealed class SyncSocket
 
     private void OnReleasePublished(ClientReleaseManifest release) => Notify(() => OfferAsync(release, CancellationToken.None));
 
-    /// <summary>VAULT_META "changed" to another session of a member, so it pulls.</summary>
+    /// <summary>VAULT_META "changed" to another session of a member, or of the member the change removed, so it pulls.</summary>
     private void OnVaultChanged(object? session, VaultMetaMessage change)
     {
         lock (_state.Vaults)
         {
-            if (session == this || !_state.Vaults[change.VaultId].Members.ContainsKey(_userId))
+            var vault = _state.Vaults[change.VaultId];
+            if (session == this || (!vault.Members.ContainsKey(_userId) && vault.Revocation(_userId)?.Revision != change.Revision))
                 return;
         }
 
@@ -247,6 +252,9 @@ internal sealed class SyncSocket
         }
     }
 
+    private void NotifyChanged(Guid vaultId, ulong revision) =>
+        _state.NotifyVaultChanged(this, new VaultMetaMessage { VaultId = vaultId, Revision = revision, Reason = VaultMetaReasons.Changed });
+
     private static T Read<T>(byte[] payload, JsonTypeInfo<T> typeInfo) => ProtocolJson.Deserialize(payload, typeInfo);
 
     private async Task DispatchAsync(Opcode opcode, byte[] payload, CancellationToken ct)
@@ -272,7 +280,7 @@ internal sealed class SyncSocket
                 await SendAsync(Opcode.SyncAck, ack, Json.SyncAckMessage, ct);
                 foreach (var cursor in ack.NewCursors)
                 {
-                    _state.NotifyVaultChanged(this, new VaultMetaMessage { VaultId = cursor.VaultId, Revision = cursor.Revision, Reason = VaultMetaReasons.Changed });
+                    NotifyChanged(cursor.VaultId, cursor.Revision);
                 }
                 break;
             case Opcode.ItemHistoryQuery:
@@ -289,7 +297,12 @@ internal sealed class SyncSocket
             case Opcode.VaultCreate:
             case Opcode.VaultShare:
             case Opcode.VaultRevoke:
-                await SendAsync(Opcode.VaultMeta, VaultChange(opcode, payload), Json.VaultMetaMessage, ct);
+                var meta = VaultChange(opcode, payload);
+                await SendAsync(Opcode.VaultMeta, meta, Json.VaultMetaMessage, ct);
+                if (opcode is Opcode.VaultRotateCommit or Opcode.VaultShare or Opcode.VaultRevoke)
+                {
+                    NotifyChanged(meta.VaultId, meta.Revision);
+                }
                 break;
             default:
                 throw new SyncException(ErrorCodes.Proto, $"{opcode} is not a client request.");

@@ -76,14 +76,19 @@ public sealed class SyncServer : IAsyncDisposable
     public async Task<SyncDevice> ConnectAsync(UserStoreLayout layout, byte[] recoveryKey)
     {
         var unlock = Unlock(layout, recoveryKey);
+        var device = new SyncDevice(unlock, await OpenAsync(unlock), Origin);
+        _devices.Add(device);
+        return device;
+    }
+
+    /// <summary>A new sync connection for the unlocked store, as the app opens one for each round.</summary>
+    public async Task<SyncClient> OpenAsync(UnlockService unlock)
+    {
         Assert.True(unlock.TryCopySyncKeys(out var deviceId, out var identitySk, out var deviceSk));
         using (identitySk)
         using (deviceSk)
         {
-            var client = await SyncClient.ConnectAsync(WsUri, Token(layout.UserId, deviceId), layout.UserId, deviceId, identitySk!, deviceSk!);
-            var device = new SyncDevice(unlock, client, new SharingClient(client, Origin));
-            _devices.Add(device);
-            return device;
+            return await SyncClient.ConnectAsync(WsUri, Token(unlock.UserId, deviceId), unlock.UserId, deviceId, identitySk!, deviceSk!);
         }
     }
 
@@ -121,11 +126,11 @@ public sealed class SyncServer : IAsyncDisposable
 }
 
 /// <summary>One unlocked, connected store: its items, its sync engine and its sharing calls.</summary>
-public sealed class SyncDevice(UnlockService unlock, SyncClient client, SharingClient sharing) : IAsyncDisposable
+public sealed class SyncDevice(UnlockService unlock, SyncClient client, string origin) : IAsyncDisposable
 {
     public UnlockService Unlock { get; } = unlock;
-    public SyncClient Client { get; } = client;
-    public SharingClient Sharing { get; } = sharing;
+    public SyncClient Client { get; private set; } = client;
+    public SharingClient Sharing => new(Client, origin);
     public VaultImportExport Io { get; } = unlock.CreateImportExport()!;
     public VaultDb Db => Unlock.Vault;
 
@@ -137,6 +142,14 @@ public sealed class SyncDevice(UnlockService unlock, SyncClient client, SharingC
         var engine = new SyncEngine(Client, Db);
         await engine.PublishLocalVaultsAsync(Sharing);
         await engine.SyncAsync();
+    }
+
+    /// <summary>A round as the app's sync host runs it: a new connection (a fresh handshake), then <see cref="SyncAsync"/>.</summary>
+    public async Task RoundAsync(SyncServer server)
+    {
+        await Client.DisposeAsync();
+        Client = await server.OpenAsync(Unlock);
+        await SyncAsync();
     }
 
     public async ValueTask DisposeAsync()

@@ -72,10 +72,12 @@ public sealed class SyncTests
     }
 
     [Fact]
-    public async Task ShareGrantsAMemberTheTeamVaultAndRevokeRemovesIt()
+    public async Task AMemberIsToldOfAShareAndARevokeAndItsNextRoundAppliesThem()
     {
         await using var server = await SyncServer.StartAsync();
         var (ann, vaultId, bobLayout, bobKey) = await server.TeamAsync();
+        var annItem = ann.Io.Add(Login("from ann"), vaultId);
+        await ann.SyncAsync();
         Assert.Equal(
             ["ann@example.org", "bob@example.org"],
             (await ann.Sharing.ListDirectoryUsersAsync()).Select(u => u.Username).Order());
@@ -83,22 +85,40 @@ public sealed class SyncTests
             ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "eve@example.org", Permissions.Read));
         Assert.Equal("NOT_FOUND", nobody.Code);
 
-        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "BOB@example.org", Permissions.Read);
-        Assert.Equal(
-            [("ann@example.org", "owner"), ("bob@example.org", "read")],
-            (await ann.Sharing.ListMembersAsync(vaultId)).Select(m => (m.Username, m.Role)).Order());
         var bob = await server.ConnectAsync(bobLayout, bobKey);
         await bob.SyncAsync();
-        Assert.Contains(bob.Io.ListVaultsForUi(), v => v.VaultId == vaultId && v.Role == Permissions.Read);
-        var readOnly = await Assert.ThrowsAsync<SyncException>(() => bob.Sharing.RevokeMemberAsync(vaultId, ann.Unlock.UserId));
-        Assert.Equal("FORBIDDEN", readOnly.Code);
+        var shared = Told(bob.Client);
+        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "BOB@example.org", Permissions.Write);
+        Assert.Equal(
+            [("ann@example.org", "owner"), ("bob@example.org", "write")],
+            (await ann.Sharing.ListMembersAsync(vaultId)).Select(m => (m.Username, m.Role)).Order());
+        Assert.Equal(vaultId, (await shared).VaultId);
+        await bob.RoundAsync(server);
+        Assert.Contains(bob.Io.ListVaultsForUi(), v => v.VaultId == vaultId && v.Role == Permissions.Write);
+        Assert.Equal("from ann", bob.Io.ReadCredential(annItem).Password);
+        var notAdmin = await Assert.ThrowsAsync<SyncException>(() => bob.Sharing.RevokeMemberAsync(vaultId, ann.Unlock.UserId));
+        Assert.Equal("FORBIDDEN", notAdmin.Code);
 
+        // The vault leaves the device with its items, their versions and the edits still queued.
+        bob.Io.Update(annItem, Login("from bob"));
+        var revoked = Told(bob.Client);
         await ann.Sharing.RevokeMemberAsync(vaultId, bobLayout.UserId);
         Assert.DoesNotContain(await ann.Sharing.ListMembersAsync(vaultId), m => m.UserId == bobLayout.UserId);
-        await bob.SyncAsync();
+        Assert.Equal(vaultId, (await revoked).VaultId);
+        await bob.RoundAsync(server);
         Assert.DoesNotContain(bob.Io.ListVaultsForUi(), v => v.VaultId == vaultId);
-        var bobAgain = await server.ConnectAsync(bobLayout, bobKey);
-        Assert.DoesNotContain(bobAgain.Client.AuthOk.DekWraps, w => w.VaultId == vaultId);
+        Assert.DoesNotContain(bob.Client.AuthOk.DekWraps, w => w.VaultId == vaultId);
+        Assert.Empty(bob.Db.ListItems(vaultId));
+        Assert.Empty(bob.Db.ListItemVersions(annItem));
+        Assert.Empty(bob.Db.ListPendingOps());
+    }
+
+    /// <summary>The next VAULT_META "changed" the client is sent.</summary>
+    private static Task<VaultMetaMessage> Told(SyncClient client)
+    {
+        var told = new TaskCompletionSource<VaultMetaMessage>();
+        client.VaultChanged += (_, change) => told.TrySetResult(change);
+        return told.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]
@@ -125,20 +145,23 @@ public sealed class SyncTests
     }
 
     [Fact]
-    public async Task AKeyRotationCompletesAndOldVersionsStillOpen()
+    public async Task AKeyRotationCompletesOldVersionsStillOpenAndAMemberFollowsIt()
     {
         await using var server = await SyncServer.StartAsync();
-        var (ann, vaultId, _, _) = await server.TeamAsync();
+        var (ann, vaultId, bobLayout, bobKey) = await server.TeamAsync();
         var itemId = ann.Io.Add(Login("first"), vaultId);
         var firstVersion = ann.Db.ListItems(vaultId).Single().VersionId;
         ann.Io.Update(itemId, Login("second"));
         await ann.SyncAsync();
+        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "bob@example.org", Permissions.Write);
+        var bob = await server.ConnectAsync(bobLayout, bobKey);
+        await bob.SyncAsync();
 
         Assert.True(ann.Unlock.TryCopyTeamDek(vaultId, out var oldDek, out var epoch));
         using var _ = oldDek;
         using var newDek = VaultDek.Generate();
-        var me = (await ann.Sharing.ListDirectoryUsersAsync()).Single(u => u.Id == ann.Unlock.UserId);
-        MemberWrap[] wraps = [new() { UserId = me.Id, Wrap = VaultDek.WrapForMember(newDek, me.PublicKey, 2, vaultId, me.Id) }];
+        var wraps = (await ann.Sharing.ListDirectoryUsersAsync())
+            .Select(u => new MemberWrap { UserId = u.Id, Wrap = VaultDek.WrapForMember(newDek, u.PublicKey, 2, vaultId, u.Id) }).ToArray();
         var versions = ann.Db.ListItemVersions(itemId).Select(v => new RotationSourceVersion
         {
             VersionId = v.VersionId, ItemId = v.ItemId, AppFingerprint = v.AppFingerprint, AccountKey = v.AccountKey, Envelope = v.Envelope
@@ -152,10 +175,21 @@ public sealed class SyncTests
         Assert.Equal("STAGED_HASH_MISMATCH", mismatch.Code);
         Assert.Equal(1, (await rotation.AbortAsync(new VaultRotateAbortMessage { VaultId = vaultId, RotationId = begun.RotationId })).Epoch);
 
+        var rotated = Told(bob.Client);
         var meta = await rotation.RotateAsync(vaultId, epoch, 2, oldDek!, newDek, versions, wraps);
         Assert.Equal((VaultMetaReasons.Rotated, 2), (meta.Reason, meta.Epoch));
         await ann.SyncAsync();
         Assert.Equal("second", ann.Io.ReadCredential(itemId).Password);
+
+        // The member's rounds after the commit open the items and write under the new epoch.
+        Assert.Equal(vaultId, (await rotated).VaultId);
+        await bob.RoundAsync(server);
+        Assert.Equal("second", bob.Io.ReadCredential(itemId).Password);
+        bob.Io.Update(itemId, Login("third"));
+        await bob.RoundAsync(server);
+        Assert.Empty(bob.Db.ListPendingOps());
+        await ann.SyncAsync();
+        Assert.Equal("third", ann.Io.ReadCredential(itemId).Password);
 
         var head = ann.Db.ListItems(vaultId).Single();
         var page = await new HistoryClient(ann.Client).QueryAsync(vaultId, head.AppFingerprint, head.AccountKey);
@@ -204,16 +238,23 @@ public sealed class SyncTests
     }
 
     [Fact]
-    public async Task APublishedReleaseIsOfferedToALiveClientWithItsPackage()
+    public async Task APublishedReleaseIsOfferedToALiveClientAndAfterANewConnectionsFirstRequest()
     {
         await using var server = await SyncServer.StartAsync();
         var (layout, recoveryKey) = await server.RegisterAsync("ann@example.org");
         var ann = await server.ConnectAsync(layout, recoveryKey);
         var offered = new TaskCompletionSource<ClientUpdateAvailableMessage>();
         ann.Client.UpdateAvailable += (_, update) => offered.TrySetResult(update);
-
         server.State.PublishRelease("999.0.0", "msi bytes"u8.ToArray());
-        var update = await offered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("999.0.0", (await offered.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
+
+        // The app listens only after its connect call returns, so the offer waits for its first request.
+        await using var again = await server.OpenAsync(ann.Unlock);
+        await Task.Delay(200);
+        var offeredAgain = new TaskCompletionSource<ClientUpdateAvailableMessage>();
+        again.UpdateAvailable += (_, update) => offeredAgain.TrySetResult(update);
+        await new SyncEngine(again, ann.Db).SyncAsync();
+        var update = await offeredAgain.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("999.0.0", update.Version);
         Assert.True(IdentityKeys.Verify(server.State.ReleaseSigningKeys.PublicKey,
             ClientReleaseSigning.ManifestBytes(update.Version, update.Sha256, update.Mandatory, update.MinVersion ?? ""), update.ManifestSig));

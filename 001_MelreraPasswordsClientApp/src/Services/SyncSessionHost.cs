@@ -16,11 +16,12 @@ using Melrera.Passwords.Shared;
 namespace Melrera.Passwords.Client.App.Services;
 
 /// <summary>
-/// Org sync while the vault is unlocked: connects to the configured server's sync socket, catches
-/// up and sends pending changes, syncs again when the server reports a vault change (or after a
-/// minute, for local edits) and reconnects after a failure. Status is reported on the UI
-/// dispatcher. Member admin runs over the live session, and a client update the server announces
-/// is downloaded and handed to the update service.
+/// Org sync while the vault is unlocked: each round connects to the configured server's sync socket
+/// (so its handshake brings the current vaults, wraps and epochs), publishes vaults made here,
+/// catches up and sends pending changes, then waits on that connection until the server reports a
+/// vault change (or a minute passes, for local edits); after a failure it retries. Status is
+/// reported on the UI dispatcher. Member admin runs over the live connection, and a client update
+/// the server announces is downloaded and handed to the update service.
 /// </summary>
 internal sealed class SyncSessionHost : IDisposable
 {
@@ -32,8 +33,11 @@ internal sealed class SyncSessionHost : IDisposable
     private readonly SemaphoreSlim _session = new(1, 1);
     private CancellationTokenSource? _run;
     private SyncClient? _client;
+    private SyncEngine? _engine;
     private string _origin = "";
     private DateTimeOffset? _lastSynced;
+    /// <summary>The version being (or already) installed: each round's connection offers it again.</summary>
+    private string? _updateVersion;
 
     public SyncSessionHost(Dispatcher dispatcher)
     {
@@ -119,7 +123,10 @@ internal sealed class SyncSessionHost : IDisposable
             var client = _client is { IsConnected: true } connected
                 ? connected
                 : throw new InvalidOperationException("Not connected to the org server. Check the sync status and try again.");
-            return await call(new SharingClient(client, _origin)).ConfigureAwait(false);
+            var sharing = new SharingClient(client, _origin);
+            // A vault made since this round's handshake reaches the server before its members are.
+            await _engine!.PublishLocalVaultsAsync(sharing, cancellationToken).ConfigureAwait(false);
+            return await call(sharing).ConfigureAwait(false);
         }
         finally
         {
@@ -134,7 +141,8 @@ internal sealed class SyncSessionHost : IDisposable
             try
             {
                 Report(ct, new SyncStatusSnapshot { State = SyncConnectionState.Connecting, LastSyncedAt = _lastSynced });
-                await SessionAsync(unlock, origin, idToken, ct).ConfigureAwait(false);
+                while (true)
+                    await RoundAsync(unlock, origin, idToken, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -159,7 +167,7 @@ internal sealed class SyncSessionHost : IDisposable
         }
     }
 
-    private async Task SessionAsync(IUnlockService unlock, string origin, string? idToken, CancellationToken ct)
+    private async Task RoundAsync(IUnlockService unlock, string origin, string? idToken, CancellationToken ct)
     {
         var vault = unlock.Vault;
         if (vault is null || !unlock.TryCopySyncKeys(out var deviceId, out var identitySk, out var deviceSk))
@@ -169,22 +177,24 @@ internal sealed class SyncSessionHost : IDisposable
         client.VaultChanged += (_, _) => changed.Release();
         client.UpdateAvailable += (_, update) => _ = Task.Run(() => InstallUpdateAsync(origin, update));
         var engine = new SyncEngine(client, vault);
+        _engine = engine;
         _client = client;
         try
         {
-            await SyncOnceAsync(ct, () => engine.PublishLocalVaultsAsync(new SharingClient(client, origin), ct)).ConfigureAwait(false);
-            while (client.IsConnected)
+            await SyncOnceAsync(ct, async () =>
             {
-                await SyncOnceAsync(ct, () => engine.SyncAsync(ct)).ConfigureAwait(false);
-                await changed.WaitAsync(ResyncAfter, ct).ConfigureAwait(false);
-            }
+                await engine.PublishLocalVaultsAsync(new SharingClient(client, origin), ct).ConfigureAwait(false);
+                await engine.SyncAsync(ct).ConfigureAwait(false);
+            }).ConfigureAwait(false);
+            await changed.WaitAsync(ResyncAfter, ct).ConfigureAwait(false);
         }
         finally
         {
+            await _session.WaitAsync(CancellationToken.None).ConfigureAwait(false);
             _client = null;
+            _engine = null;
+            _session.Release();
         }
-
-        throw new IOException("The org server closed the connection.");
     }
 
     private async Task SyncOnceAsync(CancellationToken ct, Func<Task> work)
@@ -249,8 +259,9 @@ internal sealed class SyncSessionHost : IDisposable
     /// </summary>
     private async Task InstallUpdateAsync(string origin, ClientUpdateAvailableMessage update)
     {
-        if (!ProductInfo.IsNewer(update.Version, ProductInfo.Version))
+        if (!ProductInfo.IsNewer(update.Version, ProductInfo.Version) || update.Version == _updateVersion)
             return;
+        _updateVersion = update.Version;
         try
         {
             using var http = new HttpClient { BaseAddress = new Uri(origin + "/"), Timeout = TimeSpan.FromMinutes(5) };
@@ -264,7 +275,8 @@ internal sealed class SyncSessionHost : IDisposable
         }
         catch (Exception)
         {
-            // The update is offered again on the next connection.
+            // The update is offered again on the next round's connection.
+            _updateVersion = null;
         }
     }
 
