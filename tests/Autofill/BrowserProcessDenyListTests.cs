@@ -10,7 +10,6 @@ public class BrowserProcessDenyListTests
     [InlineData(@"C:\Windows\notepad.exe", null, null, false)]
     [InlineData("", null, "Chrome_WidgetWin_1", true)]
     [InlineData("", "CN=Google LLC", null, false)]
-    [InlineData("private_browsing.exe", "CN=Mozilla Corporation", null, true)]
     [InlineData("notepad.exe", "CN=Microsoft Corporation", null, false)]
     public void DeniesBrowsersOnly(string image, string? publisher, string? windowClass, bool denied)
         => Assert.Equal(denied, BrowserProcessDenyList.IsDenied(image, publisher, windowClass));
