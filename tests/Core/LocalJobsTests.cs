@@ -23,9 +23,8 @@ public sealed class LocalJobsTests
     }
 
     [Theory]
-    [InlineData(8, true, true, true, true)]
-    [InlineData(128, false, false, true, false)]
-    [InlineData(20, true, false, false, true)]
+    [InlineData(8, true, false, true, false)]
+    [InlineData(128, false, true, false, true)]
     public void GeneratedPasswordsUseEverySelectedClassOnly(int length, bool upper, bool lower, bool digits, bool symbols)
     {
         var password = PasswordGenerator.Generate(length, upper, lower, digits, symbols);

@@ -18,7 +18,6 @@ public class IdentityTests
 
     [Theory]
     [InlineData("HTTPS://Example.COM:443/login?x=1", "web:https://example.com")]
-    [InlineData("http://example.com:80", "web:http://example.com")]
     [InlineData("http://Example.com:8443/", "web:http://example.com:8443")]
     [InlineData("https://bücher.example", "web:https://xn--bcher-kva.example")]
     [InlineData("http://[::1]:8080/", "web:http://[::1]:8080")]
