@@ -59,6 +59,26 @@ public class FillSessionHostTests
     }
 
     [Fact]
+    public async Task TotpFillRepliesWithTheCodeForTheItemsSeed()
+    {
+        var request = Request("fill");
+        (request.ItemId, request.Field) = (_handler.Item.ToString(), "totp");
+        var reply = await AskAsync(request);
+        Assert.Equal(("totp", "123456"), (reply.T, reply.TotpCode));
+    }
+
+    [Fact]
+    public async Task GenerateAsksTheOverlayThenRepliesWithTheSavedPassword()
+    {
+        var request = Request("generate");
+        request.Username = "ann";
+        var generated = (await AskAsync(request)).PasswordB64;
+        Assert.Equal(1, _overlay.Asked);
+        Assert.Equal("fresh", Encoding.UTF8.GetString(Convert.FromBase64String(generated!)));
+        Assert.Equal($"{Site} ann fresh", Assert.Single(_handler.Saved));
+    }
+
+    [Fact]
     public async Task MalformedJsonIsRefusedAndTheHostServesOn()
     {
         using var host = NewHost();
@@ -126,13 +146,18 @@ public class FillSessionHostTests
             : [];
 
         public FillSecret? OpenWebSecret(Guid itemId, string origin) => itemId == Item && origin == Site
-            ? new FillSecret { Username = "ann", PasswordUtf8 = "pw"u8.ToArray() }
+            ? new FillSecret { Username = "ann", PasswordUtf8 = "pw"u8.ToArray(), TotpSeedUtf8 = "seed"u8.ToArray() }
             : null;
 
         public IReadOnlyList<FillMatchItem> QueryNative(FocusSnapshot snapshot) => [];
         public FillSecret? OpenNativeSecret(Guid itemId, FocusSnapshot snapshot) => null;
-        public string? TotpCode(ReadOnlySpan<byte> seedUtf8, DateTimeOffset now) => null;
-        public byte[]? CreateWebPassword(string origin, string username) => null;
+        public string? TotpCode(ReadOnlySpan<byte> seedUtf8, DateTimeOffset now) => seedUtf8.SequenceEqual("seed"u8) ? "123456" : null;
+
+        public byte[]? CreateWebPassword(string origin, string username)
+        {
+            Saved.Add($"{origin} {username} fresh");
+            return "fresh"u8.ToArray();
+        }
 
         public bool TrySaveWebLogin(string origin, string username, string password)
         {
