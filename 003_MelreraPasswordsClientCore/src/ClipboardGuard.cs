@@ -2,7 +2,8 @@ namespace Melrera.Passwords.Client.Core;
 
 /// <summary>
 /// Puts a secret on the clipboard and clears it after a delay, unless a later copy through this
-/// guard has replaced it. Without a clipboard every call does nothing.
+/// guard has replaced it; releasing the guard leaves that clear to run. Without a clipboard every
+/// call does nothing.
 /// </summary>
 public sealed class ClipboardGuard : IDisposable
 {
@@ -12,11 +13,6 @@ public sealed class ClipboardGuard : IDisposable
     private ITimer? _timer;
     private bool _holdsCopy;
     private bool _disposed;
-
-    public ClipboardGuard()
-        : this(null, null)
-    {
-    }
 
     public ClipboardGuard(IClipboard? clipboard)
         : this(clipboard, null)
@@ -66,10 +62,9 @@ public sealed class ClipboardGuard : IDisposable
         }
     }
 
-    /// <summary>Clears a pending copy, then refuses further copies.</summary>
+    /// <summary>Refuses further copies; a copy already made is still cleared on time.</summary>
     public void Dispose()
     {
-        Clear();
         lock (_gate)
         {
             _disposed = true;

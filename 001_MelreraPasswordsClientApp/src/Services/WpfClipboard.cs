@@ -5,13 +5,25 @@ namespace Melrera.Passwords.Client.App.Services;
 
 /// <summary>
 /// The WPF clipboard behind <see cref="ClipboardGuard"/>. The clipboard belongs to the STA UI thread,
-/// so a timed clear from another thread runs on the app's dispatcher.
+/// so a timed clear from another thread runs on the app's dispatcher. A clear empties the clipboard
+/// only while it still holds the text set here, so a later copy by the user or another guard stays.
 /// </summary>
 internal sealed class WpfClipboard : IClipboard
 {
-    public void SetText(string text) => OnUi(() => Clipboard.SetText(text));
+    private string? _text;
 
-    public void Clear() => OnUi(Clipboard.Clear);
+    public void SetText(string text) => OnUi(() =>
+    {
+        Clipboard.SetText(text);
+        _text = text;
+    });
+
+    public void Clear() => OnUi(() =>
+    {
+        if (_text is not null && Clipboard.GetText() == _text)
+            Clipboard.Clear();
+        _text = null;
+    });
 
     private static void OnUi(Action action)
     {
