@@ -16,8 +16,8 @@ namespace Melrera.Passwords.Client.Autofill;
 /// item_id) → <c>secret</c> (username, password_b64), or with field <c>totp</c> → <c>totp</c> (totp_code);
 /// <c>save</c> (origin, username, password_b64) → <c>saved</c>; <c>generate</c> (origin, username) →
 /// <c>generated</c> (password_b64). Failures reply <c>error</c> with a reason. Frames from an extension
-/// outside <see cref="ExtensionAllowlist"/> are refused, and a fill, save or generate runs only after the
-/// overlay confirms.
+/// outside <see cref="ExtensionAllowlist"/> are refused. A fill runs only after the overlay confirms; a
+/// save or generate is confirmed by the handler, which knows whether the login already exists.
 /// </para>
 /// <para>
 /// With <c>watchLoginFieldsEnabled</c> on Windows it also watches the focused native password field and,
@@ -186,15 +186,12 @@ public sealed class FillSessionHost : IDisposable
                 {
                     return Error(request, "malformed");
                 }
-                if (!await ConfirmAsync($"Save the login for {origin}?", ct).ConfigureAwait(false))
-                    return Error(request, "declined");
+                // The handler checks the vault and asks, with an update or a new-login prompt.
                 return _handler.TrySaveWebLogin(origin, username, password)
                     ? Reply(request, "saved", _ => { })
                     : Error(request, "not_saved");
 
             case "generate":
-                if (!await ConfirmAsync($"Generate a password and save a login for {origin}?", ct).ConfigureAwait(false))
-                    return Error(request, "declined");
                 var generated = _handler.CreateWebPassword(origin, username);
                 if (generated == null)
                     return Error(request, "not_saved");

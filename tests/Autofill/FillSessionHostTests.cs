@@ -44,18 +44,17 @@ public class FillSessionHostTests
         Assert.Equal(kind == "secret" ? "pw" : null, reply.PasswordB64 is { } b64 ? Encoding.UTF8.GetString(Convert.FromBase64String(b64)) : null);
     }
 
-    [Theory]
-    [InlineData(OverlayDecision.Confirm, "saved", 1)]
-    [InlineData(OverlayDecision.Decline, "error", 0)]
-    public async Task SaveAsksTheOverlayFirst(OverlayDecision decision, string kind, int saves)
+    [Fact]
+    public async Task SaveIsLeftToTheHandlersOwnPrompt()
     {
-        _overlay.Decision = decision;
+        // The handler knows whether the login exists and asks "update" or "save" itself.
+        _overlay.Decision = OverlayDecision.Decline;
         var request = Request("save");
         (request.Username, request.PasswordB64) = ("ann", Convert.ToBase64String("new"u8.ToArray()));
         var reply = await AskAsync(request);
-        Assert.Equal(kind, reply.T);
-        Assert.Equal(1, _overlay.Asked);
-        Assert.Equal(saves, _handler.Saved.Count);
+        Assert.Equal("saved", reply.T);
+        Assert.Equal(0, _overlay.Asked);
+        Assert.Single(_handler.Saved);
     }
 
     [Fact]
@@ -68,12 +67,12 @@ public class FillSessionHostTests
     }
 
     [Fact]
-    public async Task GenerateAsksTheOverlayThenRepliesWithTheSavedPassword()
+    public async Task GenerateRepliesWithThePasswordTheHandlerSaved()
     {
         var request = Request("generate");
         request.Username = "ann";
         var generated = (await AskAsync(request)).PasswordB64;
-        Assert.Equal(1, _overlay.Asked);
+        Assert.Equal(0, _overlay.Asked);
         Assert.Equal("fresh", Encoding.UTF8.GetString(Convert.FromBase64String(generated!)));
         Assert.Equal($"{Site} ann fresh", Assert.Single(_handler.Saved));
     }

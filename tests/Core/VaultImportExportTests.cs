@@ -46,6 +46,20 @@ public sealed class VaultImportExportTests : IDisposable
     }
 
     [Fact]
+    public void AHistoryVersionOpensUnderItsVaultKeyUntilTheVaultLocks()
+    {
+        var id = _io.Add(new() { Title = "Mail", Password = "pw1" }, _vault);
+        var version = Assert.Single(_service.Vault.ListItemVersions(id));
+        using (var plain = _io.TryOpenVersion(_vault, id, version.Epoch, version.Envelope))
+        {
+            Assert.Equal("pw1", Encoding.UTF8.GetString(plain!.Password.ReadOnlySpan));
+        }
+
+        _service.Lock(LockReason.Idle);
+        Assert.Null(_io.TryOpenVersion(_vault, id, version.Epoch, version.Envelope));
+    }
+
+    [Fact]
     public void ItemsMoveBetweenFoldersAndVaults()
     {
         var other = _service.CreatePersonalVault("Archive");

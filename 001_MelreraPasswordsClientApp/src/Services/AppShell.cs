@@ -6,6 +6,7 @@ using Melrera.Passwords.Client.App.ViewModels;
 using Melrera.Passwords.Client.App.Views;
 using Melrera.Passwords.Client.Autofill;
 using Melrera.Passwords.Client.Core;
+using Melrera.Passwords.Client.Core.ImportExport;
 using Melrera.Passwords.Client.Store;
 using Melrera.Passwords.Crypto;
 using Melrera.Passwords.Shared;
@@ -35,6 +36,8 @@ internal sealed class AppShell : IDisposable
     private FirstRunViewModel? _firstRun;
     private ItemListViewModel? _items;
     private SyncSessionHost? _sync;
+    /// <summary>The open history view's store handle, with its copy of the vault key.</summary>
+    private VaultImportExport? _historyIo;
     private Guid _userId;
     private bool _disposed;
     private Action? _afterHelp;
@@ -311,9 +314,7 @@ internal sealed class AppShell : IDisposable
                 new VaultFillHandler(
                     () => _unlock,
                     () => _items?.SelectedVault?.VaultId,
-                    onSaved: RefreshAfterBrowserSave,
-                    // The host has already confirmed the save or generate through the overlay.
-                    confirm: _ => true),
+                    onSaved: RefreshAfterBrowserSave),
                 watchLoginFieldsEnabled: ClientSettings.Load().WatchLoginFieldsEnabled,
                 clipboard: new GuardFillClipboard());
         }
@@ -354,7 +355,7 @@ internal sealed class AppShell : IDisposable
             return;
         }
 
-        var io = _unlock.CreateImportExport();
+        var io = _historyIo = _unlock.CreateImportExport();
         var vm = new HistoryViewModel(
             item.Role,
             item.VaultId,
@@ -411,6 +412,9 @@ internal sealed class AppShell : IDisposable
             // A core-side lock also stops sync so it does not run against a locked vault.
             if (_sync is { Status.State: not SyncConnectionState.Offline })
                 _sync.Stop();
+            // The open history's copy of the vault key goes with the lock.
+            _historyIo?.Dispose();
+            _historyIo = null;
             // Only the vault view is replaced; help or settings stay open over a locked vault
             // until closed.
             if (_window.IsShowingItems)

@@ -365,26 +365,26 @@ public sealed class VaultImportExport : IDisposable
 
     /// <summary>
     /// Opens one sealed version of an item, as history holds it, or null when its vault key or
-    /// envelope cannot be opened.
+    /// envelope cannot be opened, or the vault has been locked (its store or key copy disposed).
     /// </summary>
     public ItemPlaintext? TryOpenVersion(Guid vaultId, Guid itemId, int epoch, byte[] envelope)
     {
-        var vault = _db.GetVault(vaultId);
-        if (vault is null || !TryOpenDek(vault, out var dek))
+        try
         {
-            return null;
-        }
-
-        using (dek)
-        {
-            try
-            {
-                return Open(new ItemRow { ItemId = itemId, VaultId = vaultId, Epoch = epoch, Envelope = envelope }, dek);
-            }
-            catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or ArgumentException)
+            var vault = _db.GetVault(vaultId);
+            if (vault is null || !TryOpenDek(vault, out var dek))
             {
                 return null;
             }
+
+            using (dek)
+            {
+                return Open(new ItemRow { ItemId = itemId, VaultId = vaultId, Epoch = epoch, Envelope = envelope }, dek);
+            }
+        }
+        catch (Exception ex) when (ex is CryptographicException or InvalidOperationException or ArgumentException)
+        {
+            return null;
         }
     }
 
