@@ -26,9 +26,9 @@ public sealed class MainWindow : Window
         Width = 1000;
         Height = 680;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        // Ctrl+L locks the vault from any screen.
+        // Ctrl+Alt+L locks the vault from any screen, as the help says.
         InputBindings.Add(new KeyBinding(
-            new DelegateCommand(() => LockRequested?.Invoke(this, EventArgs.Empty)), Key.L, ModifierKeys.Control));
+            new DelegateCommand(() => LockRequested?.Invoke(this, EventArgs.Empty)), Key.L, ModifierKeys.Control | ModifierKeys.Alt));
     }
 
     public event EventHandler? LockRequested;

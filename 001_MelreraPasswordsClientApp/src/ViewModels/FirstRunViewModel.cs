@@ -131,6 +131,7 @@ public sealed class FirstRunViewModel : ViewModelBase
             if (SetField(ref _recoveryKeyDisplay, value))
             {
                 Raise(nameof(ShowRecoveryKey));
+                Raise(nameof(ShowMasterPassword));
                 ((DelegateCommand)ContinueCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)CopyRecoveryCommand).RaiseCanExecuteChanged();
             }
