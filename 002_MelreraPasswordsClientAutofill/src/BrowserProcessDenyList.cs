@@ -55,9 +55,7 @@ public static class BrowserProcessDenyList
         if (IsMicrosoftPublisher(publisher) && MicrosoftBrowserImages.Contains(image))
             return true;
 
-        // Google and Mozilla sign browsers and their helpers under other image names, so their
-        // publisher alone denies.
-        if (IsGoogleOrMozillaPublisher(publisher))
+        if (IsGoogleOrMozillaPublisher(publisher) && ImageNames.Contains(image))
             return true;
 
         return false;

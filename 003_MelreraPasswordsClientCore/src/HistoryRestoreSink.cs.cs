@@ -30,11 +30,7 @@ public sealed class HistoryRestoreSink : IHistoryRestoreSink
         ArgumentNullException.ThrowIfNull(op);
         if (_client is not null)
         {
-            // A restore that lost to a newer head on the server is not applied over it.
-            if ((await _client.PushAsync([op], cancellationToken)).Conflicts.Count > 0)
-            {
-                throw new SyncException(ErrorCodes.Conflict, "The item changed on the server; restore from its newest version.");
-            }
+            await _client.PushAsync([op], cancellationToken);
         }
         else
         {

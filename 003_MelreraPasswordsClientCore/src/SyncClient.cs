@@ -547,8 +547,8 @@ public sealed class SyncClient : IAsyncDisposable
                 }
 
                 Frame decoded = Frame.Session(frame.Opcode, frame.Seq, opened);
-                // Ping, Pong and Flow are acted on here and still queued. PolicyPush and
-                // ClientUpdateAvailable are consumed and never queued. VaultMeta is queued only
+                // Ping, Pong and FlowControl are acted on here and still queued. PolicyPush and
+                // UpdateAvailable are consumed and never queued. VaultMeta is queued only
                 // when it is not a "changed" notice.
                 switch (frame.Opcode)
                 {

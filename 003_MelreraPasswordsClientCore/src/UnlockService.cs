@@ -1324,7 +1324,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
     }
 
     /// <summary>
-    /// Only wraps parsed as PersonalWk are rewrapped; epoch, vault id and user id are carried
+    /// Only symmetric (personal, under WK) wraps are rewrapped; epoch, vault id and user id are carried
     /// unchanged so the new wrap binds the same values.
     /// </summary>
     private void RewrapPersonalDeks(VaultDb vault, SecureBuffer oldWk, SecureBuffer newWk)

@@ -13,10 +13,8 @@ namespace Melrera.Passwords.Protocol;
 // field the same as null. Unknown JSON fields are skipped rather than rejected, which lets a newer
 // peer add fields without breaking an older one; the flip side is that a misspelled field arrives
 // silently as its default value. Nested types such as MfaAssertion, DekWrap and SyncOp are listed
-// alongside their containing messages so they can also be serialized on their own. Public fields
-// are included, so the admin DTOs declared with fields travel like the property-based ones.
+// alongside their containing messages so they can also be serialized on their own.
 [JsonSourceGenerationOptions(
-    IncludeFields = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,

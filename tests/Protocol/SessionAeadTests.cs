@@ -9,10 +9,6 @@ public class SessionAeadTests
 {
     private static readonly byte[] Sid = RandomNumberGenerator.GetBytes(16);
 
-    // The client's own session AEAD; SessionAeadCipher is internal to Client.Core.
-    private static ISessionAead Cipher(SecureBuffer key) => (ISessionAead)Activator.CreateInstance(
-        typeof(SyncClient).Assembly.GetType("Melrera.Passwords.Client.Core.SessionAeadCipher", throwOnError: true)!, key)!;
-
     private static Frame SealedFrame(ISessionAead aead)
     {
         var sealedPayload = SessionAead.SealPayload(aead, 1, Opcode.SyncPull, 5, "{\"cursors\":[]}"u8.ToArray(), Sid);
@@ -23,7 +19,7 @@ public class SessionAeadTests
     public void SealedPayloadOpensFromTheDecodedFrame()
     {
         using var key = SecureBuffer.CopyFrom(RandomNumberGenerator.GetBytes(32));
-        var aead = Cipher(key);
+        var aead = new SessionAeadCipher(key);
         Assert.Equal("{\"cursors\":[]}"u8.ToArray(), SessionAead.OpenPayload(aead, SealedFrame(aead), Sid));
     }
 
@@ -31,7 +27,7 @@ public class SessionAeadTests
     public void ChangedHeaderPayloadOrSessionIsRefused()
     {
         using var key = SecureBuffer.CopyFrom(RandomNumberGenerator.GetBytes(32));
-        var aead = Cipher(key);
+        var aead = new SessionAeadCipher(key);
         var frame = SealedFrame(aead);
         var moved = Frame.Session(frame.Opcode, 6, frame.Payload.ToArray());
 

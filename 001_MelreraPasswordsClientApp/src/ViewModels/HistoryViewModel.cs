@@ -251,8 +251,8 @@ public sealed class HistoryViewModel : ViewModelBase
                 return Encoding.UTF8.GetString(opened.Password.ReadOnlySpan);
         }
 
-        // A version with no per-version secret (v1 envelope or no envelope at all)
-        // simply cannot be shown.
+        // Otherwise only a plain v2 item envelope can be read; any other (v1 envelope, no
+        // envelope, or one the vault key did not open) stays masked.
         if (envelope.Length == 0 || envelope[0] != 2)
         {
             return PasswordHiddenMask;
