@@ -19,12 +19,11 @@ public sealed class SyncTests
     {
         await using var server = await SyncServer.StartAsync();
         var (one, two) = await server.TwoDevicesAsync();
-        var changed = new TaskCompletionSource<VaultMetaMessage>();
-        two.Client.VaultChanged += (_, change) => changed.TrySetResult(change);
+        var changed = Told(two.Client);
 
         var itemId = one.Io.Add(Login("first"));
         await one.SyncAsync();
-        Assert.Equal(one.PersonalVault, (await changed.Task.WaitAsync(TimeSpan.FromSeconds(10))).VaultId);
+        Assert.Equal(one.PersonalVault, (await changed).VaultId);
         await two.SyncAsync();
         Assert.Equal("first", two.Io.ReadCredential(itemId).Password);
 
