@@ -42,10 +42,15 @@ public sealed class ServerVault
         Heads[version.ItemId] = version.VersionId;
     }
 
-    /// <summary>The log after <paramref name="revision"/> as <paramref name="userId"/> may see it.</summary>
+    /// <summary>
+    /// The log after <paramref name="revision"/> as <paramref name="userId"/> may see it. A member whose
+    /// cursor is older than its latest share gets the vault from the start, without its own entries
+    /// from before that share.
+    /// </summary>
     public IEnumerable<CatchupEvent> EventsAfter(ulong revision, Guid userId)
     {
-        for (var i = (int)Math.Min(revision, Revision); i < Log.Count; i++)
+        var since = Log.FindLastIndex(e => e.Kind == CatchupEventKinds.Shared && e.MemberId == userId);
+        for (var i = since >= 0 && revision <= (ulong)since ? 0 : (int)Math.Min(revision, Revision); i < Log.Count; i++)
         {
             var (kind, versionId, memberId) = Log[i];
             var rev = (ulong)i + 1;
@@ -59,7 +64,7 @@ public sealed class ServerVault
                     Epoch = v.Epoch, Envelope = v.Envelope, Deleted = v.Deleted, ServerTs = v.ServerTs, DeviceId = v.DeviceId,
                 };
             }
-            else if (memberId == userId && Members.TryGetValue(userId, out var member))
+            else if (memberId == userId && i >= since && Members.TryGetValue(userId, out var member))
             {
                 yield return new CatchupEvent
                 {

@@ -109,6 +109,11 @@ public sealed class SyncTests
         Assert.Empty(bob.Db.ListItems(vaultId));
         Assert.Empty(bob.Db.ListItemVersions(annItem));
         Assert.Empty(bob.Db.ListPendingOps());
+
+        // Shared again, the vault comes back with the items put before the revoke.
+        await ann.Sharing.ShareMemberAsync(ann.Unlock, vaultId, "bob@example.org", Permissions.Read);
+        await bob.RoundAsync(server);
+        Assert.Equal("from ann", bob.Io.ReadCredential(annItem).Password);
     }
 
     /// <summary>The next VAULT_META "changed" the client is sent.</summary>
@@ -242,4 +247,5 @@ public sealed class SyncTests
         await new SyncEngine(client, unlock.Vault).SyncAsync();
         Assert.Equal("999.0.0", (await offered.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
     }
+
 }
