@@ -528,8 +528,8 @@ public sealed class SyncClient : IAsyncDisposable
                 }
                 catch (CryptographicException)
                 {
-                    Abort();
                     _incoming.Writer.TryComplete(new SyncException("PROTO", "session AEAD authentication failed."));
+                    Abort();
                     return;
                 }
 

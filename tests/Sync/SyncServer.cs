@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using Melrera.Passwords.Client.Core;
 using Melrera.Passwords.Client.Core.ImportExport;
 using Melrera.Passwords.Client.Store;
@@ -81,14 +82,17 @@ public sealed class SyncServer : IAsyncDisposable
         return device;
     }
 
-    /// <summary>A new sync connection for the unlocked store, as the app opens one for each round.</summary>
-    public async Task<SyncClient> OpenAsync(UnlockService unlock)
+    /// <summary>A new sync connection for the unlocked store, as the app opens one for each round, or over <paramref name="socket"/>.</summary>
+    public async Task<SyncClient> OpenAsync(UnlockService unlock, WebSocket? socket = null)
     {
         Assert.True(unlock.TryCopySyncKeys(out var deviceId, out var identitySk, out var deviceSk));
         using (identitySk)
         using (deviceSk)
         {
-            return await SyncClient.ConnectAsync(WsUri, Token(unlock.UserId, deviceId), unlock.UserId, deviceId, identitySk!, deviceSk!);
+            var token = Token(unlock.UserId, deviceId);
+            return socket is null
+                ? await SyncClient.ConnectAsync(WsUri, token, unlock.UserId, deviceId, identitySk!, deviceSk!)
+                : await SyncClient.ConnectAsync(socket, token, unlock.UserId, deviceId, identitySk!, deviceSk!);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Text;
 using Melrera.Passwords.Client.Core;
 using Melrera.Passwords.Client.Core.ImportExport;
@@ -215,6 +216,24 @@ public sealed class SyncTests
     }
 
     [Fact]
+    public async Task AServerFrameThatDoesNotOpenFailsTheWaitingRequestAsAnAuthenticationFailure()
+    {
+        await using var server = await SyncServer.StartAsync();
+        var (layout, recoveryKey) = await server.RegisterAsync("ann@example.org");
+        using var unlock = server.Unlock(layout, recoveryKey);
+        var socket = new ClientWebSocket();
+        socket.Options.AddSubProtocol("melrera.v1");
+        await socket.ConnectAsync(server.WsUri, default);
+        var tampered = new TamperedSocket(socket);
+        await using var client = await server.OpenAsync(unlock, tampered);
+
+        tampered.FlipNext = true;
+        var failed = await Assert.ThrowsAsync<SyncException>(() => client.PullAsync([new VaultCursor { VaultId = Guid.NewGuid() }]));
+        // Its cause is handed on through the closed channel, as for the loop's other bad frames.
+        Assert.Equal("session AEAD authentication failed.", failed.InnerException?.InnerException?.Message);
+    }
+
+    [Fact]
     public async Task ARecoveryEscrowUploadReachesTheServer()
     {
         await using var server = await SyncServer.StartAsync();
@@ -248,4 +267,39 @@ public sealed class SyncTests
         Assert.Equal("999.0.0", (await offered.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
     }
 
+    /// <summary>A client socket that flips the last byte of the next message it receives once told to.</summary>
+    private sealed class TamperedSocket(WebSocket inner) : WebSocket
+    {
+        public bool FlipNext { get; set; }
+        public override WebSocketCloseStatus? CloseStatus => inner.CloseStatus;
+        public override string? CloseStatusDescription => inner.CloseStatusDescription;
+        public override WebSocketState State => inner.State;
+        public override string? SubProtocol => inner.SubProtocol;
+        public override void Abort() => inner.Abort();
+        public override void Dispose() => inner.Dispose();
+
+        public override Task CloseAsync(WebSocketCloseStatus status, string? description, CancellationToken ct) =>
+            inner.CloseAsync(status, description, ct);
+
+        public override Task CloseOutputAsync(WebSocketCloseStatus status, string? description, CancellationToken ct) =>
+            inner.CloseOutputAsync(status, description, ct);
+
+        public override Task SendAsync(ArraySegment<byte> buffer, WebSocketMessageType type, bool end, CancellationToken ct) =>
+            inner.SendAsync(buffer, type, end, ct);
+
+        public override Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> buffer, CancellationToken ct) =>
+            inner.ReceiveAsync(buffer, ct);
+
+        public override async ValueTask<ValueWebSocketReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken ct)
+        {
+            var result = await inner.ReceiveAsync(buffer, ct);
+            if (FlipNext && result.EndOfMessage && result.Count > 0)
+            {
+                buffer.Span[result.Count - 1] ^= 1;
+                FlipNext = false;
+            }
+
+            return result;
+        }
+    }
 }
