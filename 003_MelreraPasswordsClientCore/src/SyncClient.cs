@@ -778,7 +778,8 @@ public sealed class SyncClient : IAsyncDisposable
                 await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "dispose", CancellationToken.None);
             }
         }
-        catch (WebSocketException)
+        // The receive loop may abort the socket while it closes, after a bad frame has ended the stream.
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
         {
         }
         catch (ObjectDisposedException)
