@@ -402,9 +402,9 @@ internal sealed class AppShell : IDisposable
 
         if (_unlock.State == UnlockState.Unlocked)
         {
-            // System-wide input, not just input to this window, keeps the vault open; the timeout
-            // test avoids resetting the countdown after a long idle.
-            if (TryGetIdleMilliseconds(out var idleMs) && idleMs < IdleTimeout.TotalMilliseconds)
+            // System-wide input, not just input to this window, keeps the vault open; only input
+            // since the previous poll resets the countdown, so idle time keeps counting.
+            if (TryGetIdleMilliseconds(out var idleMs) && idleMs <= _poll.Interval.TotalMilliseconds)
                 _idle?.RecordActivity();
         }
         else
