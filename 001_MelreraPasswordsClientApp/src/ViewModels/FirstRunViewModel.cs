@@ -246,7 +246,7 @@ public sealed class FirstRunViewModel : ViewModelBase
         // throws, the saved choice has already changed.
         _startup.Apply(StartWithWindows);
         ServerUrl = normalized;
-        ApplyHelpDocument(IntegrationHelp.Create(normalized, doc.RegistrationMode ?? Help.RegistrationMode));
+        ApplyHelpDocument(MergeHelp(normalized, doc.RegistrationMode ?? Help.RegistrationMode, Help));
         StatusMessage = "Saved. The client will use this URL for updates and sync. Restart is not required to keep the URL.";
         return true;
     }
