@@ -263,6 +263,15 @@ public sealed class HelloNgc : INgcWrap, IDisposable
             return true;
         }
 
+        if (string.Equals(preferred, "passport", StringComparison.Ordinal))
+        {
+            TrySwitchToPassport_NoLock();
+        }
+        else if (string.Equals(preferred, "pcp", StringComparison.Ordinal))
+        {
+            TrySwitchToPcp_NoLock();
+        }
+
         key = 0;
         return false;
     }
