@@ -46,6 +46,15 @@ public sealed class VaultImportExportTests : IDisposable
     }
 
     [Fact]
+    public void MetadataOfAnotherTypeIsSkippedAndLongNotesAreCutBeforeAWholeCharacter()
+    {
+        Assert.Equal("ann", ItemMetadata.Read("""{"title":null,"username":"ann"}"""u8).Username);
+
+        var id = _io.Add(new() { Title = "Note", Password = "pw", Notes = new string('a', 8189) + "😀" }, _vault);
+        Assert.Equal(new string('a', 8189), _io.ReadCredential(id).Notes);
+    }
+
+    [Fact]
     public void AHistoryVersionOpensUnderItsVaultKeyUntilTheVaultLocks()
     {
         var id = _io.Add(new() { Title = "Mail", Password = "pw1" }, _vault);

@@ -87,37 +87,37 @@ public static class ItemMetadata
                 {
                     title = reader.GetString() ?? "";
                 }
-                else if (reader.ValueTextEquals("username") && reader.Read() && reader.TokenType == JsonTokenType.String)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("username") && reader.Read() && reader.TokenType == JsonTokenType.String)
                 {
                     username = reader.GetString() ?? "";
                 }
-                else if (reader.ValueTextEquals("notes") && reader.Read() && reader.TokenType == JsonTokenType.String)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("notes") && reader.Read() && reader.TokenType == JsonTokenType.String)
                 {
                     notes = reader.GetString() ?? "";
                 }
-                else if (reader.ValueTextEquals("group") && reader.Read() && reader.TokenType == JsonTokenType.String)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("group") && reader.Read() && reader.TokenType == JsonTokenType.String)
                 {
                     // The group is normalised on read as well as on write, so stored paths compare
                     // the same whichever side produced them.
                     group = NormalizeGroup(reader.GetString());
                 }
-                else if (reader.ValueTextEquals("tags") && reader.Read() && reader.TokenType == JsonTokenType.String)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("tags") && reader.Read() && reader.TokenType == JsonTokenType.String)
                 {
                     tags = reader.GetString() ?? "";
                 }
-                else if (reader.ValueTextEquals("expires_at") && reader.Read())
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("expires_at") && reader.Read())
                 {
                     // No type check here: ReadExpires accepts strings, numbers and null, and turns
                     // anything else into null.
                     expiresAt = ReadExpires(ref reader);
                 }
-                else if (reader.ValueTextEquals("urls") && reader.Read() && reader.TokenType == JsonTokenType.StartArray)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("urls") && reader.Read() && reader.TokenType == JsonTokenType.StartArray)
                 {
                     // Only the first string in "urls" is kept. Later strings and non-string
                     // entries are read past until the array ends.
                     url = ReadFirstString(ref reader);
                 }
-                else if (reader.ValueTextEquals("custom") && reader.Read() && reader.TokenType == JsonTokenType.StartObject)
+                else if (reader.TokenType == JsonTokenType.PropertyName && reader.ValueTextEquals("custom") && reader.Read() && reader.TokenType == JsonTokenType.StartObject)
                 {
                     custom = ReadCustom(ref reader);
                 }
@@ -356,6 +356,11 @@ public static class ItemMetadata
         // Trims one char per pass until the UTF-8 size is at most 8192. For example, 3000 chars of
         // three bytes each come to 9000 bytes, so 270 chars are removed.
         while (Encoding.UTF8.GetByteCount(n) > 8192 && n.Length > 0)
+        {
+            n = n[..^1];
+        }
+
+        if (n.Length > 0 && char.IsHighSurrogate(n[^1]))
         {
             n = n[..^1];
         }
