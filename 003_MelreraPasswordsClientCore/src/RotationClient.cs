@@ -317,13 +317,19 @@ public sealed class RotationClient
 
                 // Only string values are taken; a null, number or object under either name leaves
                 // that output empty. A later duplicate property overwrites an earlier one.
-                if (reader.ValueTextEquals("canonical"u8) && reader.Read() && reader.TokenType == JsonTokenType.String)
+                if (reader.ValueTextEquals("canonical"u8))
                 {
-                    canonical = reader.GetString() ?? "";
+                    if (reader.Read() && reader.TokenType == JsonTokenType.String)
+                    {
+                        canonical = reader.GetString() ?? "";
+                    }
                 }
-                else if (reader.ValueTextEquals("username"u8) && reader.Read() && reader.TokenType == JsonTokenType.String)
+                else if (reader.ValueTextEquals("username"u8))
                 {
-                    username = reader.GetString() ?? "";
+                    if (reader.Read() && reader.TokenType == JsonTokenType.String)
+                    {
+                        username = reader.GetString() ?? "";
+                    }
                 }
             }
 
