@@ -17,6 +17,7 @@ public sealed class SyncClient : IAsyncDisposable
     private readonly WebSocket _socket;
     private readonly bool _ownsSocket;
     private readonly SemaphoreSlim _sendGate = new(1, 1);
+    private readonly SemaphoreSlim _orderGate = new(1, 1);
     private readonly Channel<Frame> _incoming;
     private readonly CancellationTokenSource _lifetime = new();
     private readonly object _seqLock = new();
@@ -108,7 +109,7 @@ public sealed class SyncClient : IAsyncDisposable
         SecureBuffer deviceSk,
         MfaAssertion? mfa = null,
         CancellationToken cancellationToken = default)
-        => ConnectAsync(socket, accessToken, userId, deviceId, identitySk, deviceSk, mfa, ownsSocket: true, cancellationToken);
+        => ConnectAsync(socket, accessToken, userId, deviceId, identitySk, deviceSk, mfa, ownsSocket: false, cancellationToken);
 
     internal static async Task<SyncClient> ConnectAsync(
         WebSocket socket,
@@ -158,10 +159,18 @@ public sealed class SyncClient : IAsyncDisposable
             cancellationToken);
         // The seq is also passed to SealPayload together with the session id, so the sealed
         // payload is tied to this session and this position.
-        uint seq = NextOutSeq();
-        byte[] sealed_ = SessionAead.SealPayload(_c2s, 1, frame.Opcode, seq, frame.Payload, _sessionId16);
-        Frame wireFrame = Frame.Session(frame.Opcode, seq, sealed_);
-        await WsFrameIo.SendAsync(_socket, wireFrame, _sendGate, linked.Token);
+        await _orderGate.WaitAsync(linked.Token);
+        try
+        {
+            uint seq = NextOutSeq();
+            byte[] sealed_ = SessionAead.SealPayload(_c2s, 1, frame.Opcode, seq, frame.Payload, _sessionId16);
+            Frame wireFrame = Frame.Session(frame.Opcode, seq, sealed_);
+            await WsFrameIo.SendAsync(_socket, wireFrame, _sendGate, linked.Token);
+        }
+        finally
+        {
+            _orderGate.Release();
+        }
     }
 
     /// <summary>
@@ -808,6 +817,7 @@ public sealed class SyncClient : IAsyncDisposable
         _c2s?.Dispose();
         _s2c?.Dispose();
         _sendGate.Dispose();
+        _orderGate.Dispose();
         _lifetime.Dispose();
         // The session id bytes are wiped after the ciphers are disposed, so key material and
         // session id both go with the client.
