@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Melrera.Passwords.Protocol.Messages;
 
 /// <summary>
-/// Step 3 of the Phase 4 rotation. Atomically promotes the staged
+/// The commit step of a key rotation. Atomically promotes the staged
 /// target vault to active (flipping <c>vaults.active_id</c> or the
 /// equivalent), recomputes <c>RevisionSeq</c>, and bumps every
 /// downstream consumer (members see the new vault on their next
