@@ -582,7 +582,7 @@ public sealed class AdminMaintenanceRequest
 /// </summary>
 public sealed class AdminLoginRequest
 {
-    public string? ClientVersion { get; set; } // Wave-19.4.2 admin-client update-check harvest (ok fn 8-10): FIRST proven admin-client identity — recorded ONLY after username+password+TOTP all pass.
+    public string? ClientVersion { get; set; } // Admin-client update-check harvest (ok fn 8-10): FIRST proven admin-client identity — recorded ONLY after username+password+TOTP all pass.
     public string? Username { get; init; }
     public string? Email { get; set; }
     public string? Password { get; init; }
@@ -709,7 +709,7 @@ public sealed class AdminRecoverUserResponse { public bool TotpReset; public int
 /// the full list of (culture code, display name) pairs the active Cabinet translates into (Settings > Profile >
 /// Language list, 2.0.8x remediated follow-up), mirroring VIEW_ALREADY_CONTAINED_A_LIST_OF_EXISTING_CULTURES
 /// (see CABINET_ADMINISTRATOR_PROTOCOL.md §6.1 Wire details). 5 normalized BCP-47 codes — one per required
-/// account role (Owner/Auditor/Compliance/ServiceDesk/Support, 2.0.45 BUG-tc7i; see
+/// account role (Owner/Auditor/Compliance/ServiceDesk/Support, 2.0.45; see
 /// ADMIN_AUTH_PROTOCOL.md §6.1(a)) — base64-encoded UTF-8, by construction identical across every organization
 /// so an operator's configured language can translate at most those 5 keys while every per-organization location
 /// differentiator stays in English (2.0.48, replaces the prior single-code/independent-pair shape).</summary>
