@@ -15,7 +15,7 @@ public sealed class Frame
     /// <summary>
     /// Defaults to 1, the only version Decode accepts.
     /// </summary>
-    public byte ProtoVersion { get; init; } = 1;
+    public byte ProtoVersion { get; init; } = ProtocolConstants.Version;
     public byte Flags { get; init; }
     public Opcode Opcode { get; init; }
     public uint Seq { get; init; }
@@ -27,12 +27,12 @@ public sealed class Frame
     /// <summary>
     /// Only bit 0 is read here; the other flag bits are carried through as they stand.
     /// </summary>
-    public bool HasAppAead => (Flags & 0x01) != 0;
+    public bool HasAppAead => (Flags & FrameFlags.AppAead) != 0;
 
     // Helper: build a handshake (pre-Kx) frame with flags=0.
     public static Frame Handshake(Opcode opcode, byte[] payload) => new()
     {
-        ProtoVersion = 1,
+        ProtoVersion = ProtocolConstants.Version,
         Flags = 0x00,
         Opcode = opcode,
         Seq = 0,
@@ -43,8 +43,8 @@ public sealed class Frame
     // is AEAD-ciphertext. The codec itself does NOT decrypt.
     public static Frame Session(Opcode opcode, uint seq, byte[] payload) => new()
     {
-        ProtoVersion = 1,
-        Flags = 0x01,
+        ProtoVersion = ProtocolConstants.Version,
+        Flags = FrameFlags.AppAead,
         Opcode = opcode,
         Seq = seq,
         Payload = payload,
