@@ -25,8 +25,8 @@ public static class FrameCodec
             throw new ProtocolException("PROTO", $"unknown opcode 0x{(ushort)frame.Opcode:X4}.");
 
         byte effectiveFlags = frame.Flags;
-        if (appAead is true)  effectiveFlags |= 0x01;
-        else if (appAead is false) effectiveFlags &= unchecked((byte)~0x01);
+        if (appAead is true)  effectiveFlags |= FrameFlags.AppAead;
+        else if (appAead is false) effectiveFlags &= unchecked((byte)~FrameFlags.AppAead);
 
         var buf = new byte[HeaderSize + frame.Payload.Length];
         WriteHeader(buf, frame.ProtoVersion, effectiveFlags, frame.Opcode, frame.Seq, frame.Payload.Length);
@@ -57,7 +57,7 @@ public static class FrameCodec
         uint seq = BinaryPrimitives.ReadUInt32LittleEndian(buffer.Slice(4, 4));
         uint len = BinaryPrimitives.ReadUInt32LittleEndian(buffer.Slice(8, 4));
 
-        if (proto != 1)
+        if (proto != ProtocolConstants.Version)
             throw new ProtocolException("PROTO", $"unsupported proto {proto}.");
         // Checked before the int cast below, so len fits an int and 12 + len cannot overflow.
         if (len > MaxPayloadBytes)
