@@ -56,7 +56,7 @@ public sealed class ErrorMessage
     /// <summary>
     /// The type string is echoed into the message as received.
     /// </summary>
-    public static ErrorMessage UnknownMessageType(string t) => new() { Code = "unknown_message_type", Message = $"Unknown message type: {t}." };
+    public static ErrorMessage UnknownMessageType(string type) => new() { Code = "unknown_message_type", Message = $"Unknown message type: {type}." };
     public static ErrorMessage NotImplemented(string feature) => new() { Code = "not_implemented", Message = $"{feature} is not implemented on this build." };
     public static ErrorMessage NotAuthenticated() => new() { Code = "not_authenticated", Message = "Channel is not authenticated." };
     public static ErrorMessage UnregisteredDevice() => new() { Code = "unregistered_device", Message = "Register is required before authentication." };
