@@ -51,7 +51,7 @@ public static class IntegrationHelp
     {
         // Title goes through the same escaping as the full help page, even though it is a fixed
         // literal here.
-        var title = Enc("SecurePassword");
+        var title = HtmlEncode("SecurePassword");
         // Raw string with $$ so the single braces in the inline CSS stay literal and only {{...}}
         // interpolates.
         return
@@ -89,7 +89,7 @@ public static class IntegrationHelp
 
     /// <summary>
     /// Renders the help document as a full HTML page. Every value taken from the document is
-    /// escaped with Enc before it goes into markup.
+    /// escaped with HtmlEncode before it goes into markup.
     /// </summary>
     public static string ToHtml(IntegrationHelpDocument document)
     {
@@ -99,30 +99,30 @@ public static class IntegrationHelp
         // holding an ordered list of its steps.
         foreach (var topic in document.Topics)
         {
-            sections.Append("<section id=\"").Append(Enc(topic.Id)).Append("\">");
-            sections.Append("<h2>").Append(Enc(topic.Title)).Append("</h2>");
-            sections.Append("<p>").Append(Enc(topic.Summary)).Append("</p><ol>");
+            sections.Append("<section id=\"").Append(HtmlEncode(topic.Id)).Append("\">");
+            sections.Append("<h2>").Append(HtmlEncode(topic.Title)).Append("</h2>");
+            sections.Append("<p>").Append(HtmlEncode(topic.Summary)).Append("</p><ol>");
             foreach (var step in topic.Steps)
-                sections.Append("<li>").Append(Enc(step)).Append("</li>");
+                sections.Append("<li>").Append(HtmlEncode(step)).Append("</li>");
             sections.Append("</ol></section>");
         }
 
         // Blank values drop the whole paragraph instead of rendering an empty code block.
         var serverLine = string.IsNullOrWhiteSpace(document.ServerUrl)
             ? ""
-            : $"<p class=\"meta\">Org server: <code>{Enc(document.ServerUrl)}</code></p>";
+            : $"<p class=\"meta\">Org server: <code>{HtmlEncode(document.ServerUrl)}</code></p>";
         var wsLine = string.IsNullOrWhiteSpace(document.WebsocketUrl)
             ? ""
-            : $"<p class=\"meta\">Sync WebSocket: <code>{Enc(document.WebsocketUrl)}</code></p>";
+            : $"<p class=\"meta\">Sync WebSocket: <code>{HtmlEncode(document.WebsocketUrl)}</code></p>";
         var regLine = string.IsNullOrWhiteSpace(document.RegistrationHint)
             ? ""
-            : $"<p class=\"hint\">{Enc(document.RegistrationHint)}</p>";
+            : $"<p class=\"hint\">{HtmlEncode(document.RegistrationHint)}</p>";
 
         // serverLine, wsLine, regLine and sections are inserted unescaped, because their values
         // were escaped when they were built above.
         return
             $$"""
-            <!DOCTYPE html><html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width, initial-scale=1"><link rel="icon" href="/favicon.ico" sizes="any"><link rel="icon" href="/favicon.svg" type="image/svg+xml"><link rel="apple-touch-icon" href="/apple-touch-icon.png"><title>{{Enc(document.Title)}}</title><style>body{font-family:Segoe UI,system-ui,sans-serif;max-width:40rem;margin:2rem auto;padding:0 1.25rem;color:#1b1b1b;line-height:1.45}h1{color:#2b7cb0;font-size:1.6rem}h2{font-size:1.15rem;margin-top:1.75rem}code{background:#f3f6f8;padding:0.1rem 0.35rem;border-radius:3px}.meta{opacity:0.85}.hint{background:#eef6fb;border-left:4px solid #2b7cb0;padding:0.75rem 1rem}ol{padding-left:1.25rem}li{margin:0.35rem 0}</style></head><body><h1>{{Enc(document.Title)}}</h1><p>{{Enc(document.Product)}} {{Enc(document.Version)}} — self-hosted password manager. This page is safe to open in a browser; it never shows vault secrets.</p>{{serverLine}}{{wsLine}}{{regLine}}{{sections}}</body></html>
+            <!DOCTYPE html><html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width, initial-scale=1"><link rel="icon" href="/favicon.ico" sizes="any"><link rel="icon" href="/favicon.svg" type="image/svg+xml"><link rel="apple-touch-icon" href="/apple-touch-icon.png"><title>{{HtmlEncode(document.Title)}}</title><style>body{font-family:Segoe UI,system-ui,sans-serif;max-width:40rem;margin:2rem auto;padding:0 1.25rem;color:#1b1b1b;line-height:1.45}h1{color:#2b7cb0;font-size:1.6rem}h2{font-size:1.15rem;margin-top:1.75rem}code{background:#f3f6f8;padding:0.1rem 0.35rem;border-radius:3px}.meta{opacity:0.85}.hint{background:#eef6fb;border-left:4px solid #2b7cb0;padding:0.75rem 1rem}ol{padding-left:1.25rem}li{margin:0.35rem 0}</style></head><body><h1>{{HtmlEncode(document.Title)}}</h1><p>{{HtmlEncode(document.Product)}} {{HtmlEncode(document.Version)}} — self-hosted password manager. This page is safe to open in a browser; it never shows vault secrets.</p>{{serverLine}}{{wsLine}}{{regLine}}{{sections}}</body></html>
             """;
     }
 
@@ -334,7 +334,7 @@ public static class IntegrationHelp
     /// HTML escaping for text and attribute values. &amp; is replaced first so the entities added
     /// afterwards are not escaped twice. Null or empty input gives "".
     /// </summary>
-    internal static string Enc(string? value)
+    internal static string HtmlEncode(string? value)
     {
         if (string.IsNullOrEmpty(value))
             return "";
