@@ -84,8 +84,8 @@ public static class OrgServerUrl
         // exception.
         if (!TryNormalize(origin, out var normalized, out _))
             return "";
-        var https = new Uri(normalized);
-        return (https.Scheme == "https" ? "wss" : "ws") + "://" + https.Authority + WebSocketPath;
+        var uri = new Uri(normalized);
+        return (uri.Scheme == "https" ? "wss" : "ws") + "://" + uri.Authority + WebSocketPath;
     }
 
     /// <summary>Web app location for this org (same host as sync).</summary>
