@@ -55,10 +55,10 @@ internal static class UnlockBundle
     public static SecureBuffer SeedFromDeviceWrap(SecureBuffer opened)
     {
         ArgumentNullException.ThrowIfNull(opened);
-        if (opened.Length == 32)
+        if (opened.Length == DeviceSeedLength)
             return SecureBuffer.CopyFrom(opened.ReadOnlySpan);
-        if (opened.Length >= 32)
-            return SecureBuffer.CopyFrom(opened.ReadOnlySpan[..32]);
+        if (opened.Length >= DeviceSeedLength)
+            return SecureBuffer.CopyFrom(opened.ReadOnlySpan[..DeviceSeedLength]);
         // Any plaintext shorter than 32 bytes, including an empty one, ends here.
         throw new UnlockException("device.wrap plaintext is truncated.");
     }
