@@ -710,7 +710,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             // next password unlock could not recover the device seed.
             var newDeviceWrap = CipherEnvelope.Seal(
                 newWk,
-                deviceSeed.ReadOnlySpan[..32],
+                deviceSeed.ReadOnlySpan[..UnlockBundle.DeviceSeedLength],
                 DeviceSkAad(deviceId));
 
             var helloSidecar = new HelloSidecar(_layout);
@@ -1320,7 +1320,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
         }
 
         var sidecar = new DeviceSidecar(_layout);
-        sidecar.WriteWrap(CipherEnvelope.Seal(wk, deviceSeed.ReadOnlySpan[..32], DeviceSkAad(deviceId)));
+        sidecar.WriteWrap(CipherEnvelope.Seal(wk, deviceSeed.ReadOnlySpan[..UnlockBundle.DeviceSeedLength], DeviceSkAad(deviceId)));
     }
 
     /// <summary>
