@@ -595,7 +595,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             _wk!,
             wrapDocument.Keybag,
             _layout.UserId,
-            plaintextLength: 73);
+            plaintextLength: KeybagCodec.BodyLength);
         KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
         using var _ = ed25519;
         using (x25519)
@@ -691,7 +691,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
                 throw new UnlockException("Password or recovery key does not match the current wrap.", ex);
             }
 
-            using var oldKeybag = KeyHierarchy.OpenKeybag(oldWk, previous.Keybag, _layout.UserId, plaintextLength: 470);
+            using var oldKeybag = KeyHierarchy.OpenKeybag(oldWk, previous.Keybag, _layout.UserId, plaintextLength: KeyHierarchy.KeybagPlaintextLength);
 
             using var newAus = KeyHierarchy.CreateAus();
             using var newWk = KeyHierarchy.DeriveWk(newAus, _layout.UserId);
@@ -847,7 +847,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: KeybagCodec.BodyLength);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
                 ed25519.Dispose();
                 identitySeed = x25519;
@@ -1161,7 +1161,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: KeybagCodec.BodyLength);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
                 x25519.Dispose();
                 using (ed25519)
@@ -1207,7 +1207,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
-                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: 73);
+                using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: KeybagCodec.BodyLength);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out identityEd, out identityX);
                 var memberPublic = IdentityKeys.X25519PublicFromSecret(identityX.ReadOnlySpan);
                 epoch = row.Epoch <= 0 ? 1 : row.Epoch;
