@@ -378,7 +378,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             Blob = blob,
             DeviceId = deviceId,
             Kdf = kdf,
-            ProtectionVersion = 3
+            ProtectionVersion = HelloNgc.ProtectionVersion
         };
 
         new HelloSidecar(_layout).Write(document);
@@ -444,7 +444,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
             Oid = auth.Oid,
             Tid = auth.Tid,
             ClientId = options.ClientId,
-            ProtectionVersion = 3
+            ProtectionVersion = HelloNgc.ProtectionVersion
         };
 
         new EntraSidecar(_layout).Write(document);
