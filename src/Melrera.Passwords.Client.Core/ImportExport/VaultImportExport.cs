@@ -27,14 +27,14 @@ public sealed class VaultImportExport : IDisposable
     /// Copies <paramref name="wk"/> and the identity X25519 secret, which opens team vault wraps;
     /// without it only personal vaults open.
     /// </summary>
-    public VaultImportExport(VaultDb db, SecureBuffer wk, Guid userId, SecureBuffer? identitySeed = null)
+    public VaultImportExport(VaultDb db, SecureBuffer wk, Guid userId, SecureBuffer? identityX25519 = null)
     {
         ArgumentNullException.ThrowIfNull(db);
         ArgumentNullException.ThrowIfNull(wk);
         _db = db;
         _wk = SecureBuffer.CopyFrom(wk.ReadOnlySpan);
         _userId = userId;
-        _identityX25519 = identitySeed is null ? null : SecureBuffer.CopyFrom(identitySeed.ReadOnlySpan);
+        _identityX25519 = identityX25519 is null ? null : SecureBuffer.CopyFrom(identityX25519.ReadOnlySpan);
         _sink = new HistoryRestoreSink(db);
     }
 
