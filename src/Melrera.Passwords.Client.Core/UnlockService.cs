@@ -831,8 +831,8 @@ public sealed class UnlockService : IUnlockService, IDisposable
     }
 
     /// <summary>
-    /// Returns null instead of throwing when locked. If the identity seed cannot be read, export
-    /// goes on without it; the seed is disposed after the constructor returns.
+    /// Returns null instead of throwing when locked. If the identity X25519 secret cannot be read,
+    /// export goes on without it; the secret is disposed after the constructor returns.
     /// </summary>
     public VaultImportExport? CreateImportExport()
     {
@@ -843,27 +843,27 @@ public sealed class UnlockService : IUnlockService, IDisposable
                 return null;
             }
 
-            SecureBuffer? identitySeed = null;
+            SecureBuffer? identityX25519 = null;
             try
             {
                 var wrapDocument = new AusWrapSidecar(_layout).Read();
                 using var keybag = KeyHierarchy.OpenKeybag(_wk, wrapDocument.Keybag, _layout.UserId, plaintextLength: KeybagCodec.BodyLength);
                 KeybagCodec.Decode(keybag.ReadOnlySpan, out var ed25519, out var x25519);
                 ed25519.Dispose();
-                identitySeed = x25519;
+                identityX25519 = x25519;
             }
             catch
             {
-                // Export proceeds without the identity seed.
+                // Export proceeds without the identity X25519 secret.
             }
 
             try
             {
-                return new VaultImportExport(_vault, _wk, _layout.UserId, identitySeed);
+                return new VaultImportExport(_vault, _wk, _layout.UserId, identityX25519);
             }
             finally
             {
-                identitySeed?.Dispose();
+                identityX25519?.Dispose();
             }
         }
     }
