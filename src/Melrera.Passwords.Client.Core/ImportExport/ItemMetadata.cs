@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using Melrera.Passwords.Crypto;
 
 namespace Melrera.Passwords.Client.Core.ImportExport;
 
@@ -156,7 +157,7 @@ public static class ItemMetadata
         var written = WriteOnce(fields, notes, custom, canonical);
         // The cap is 32 * 1024 = 32768 bytes. Only the custom labels are dropped to meet it, and
         // only when there are some. A blob still over the cap after that is returned as it is.
-        if (written.Length > 32 * 1024 && custom.Count > 0)
+        if (written.Length > ItemPlaintext.MaxJsonLength && custom.Count > 0)
         {
             written = WriteOnce(fields, notes, EmptyCustom, canonical);
         }
@@ -355,7 +356,7 @@ public static class ItemMetadata
         var n = notes ?? "";
         // Trims one char per pass until the UTF-8 size is at most 8192. For example, 3000 chars of
         // three bytes each come to 9000 bytes, so 270 chars are removed.
-        while (Encoding.UTF8.GetByteCount(n) > 8192 && n.Length > 0)
+        while (Encoding.UTF8.GetByteCount(n) > ItemPlaintext.MaxNotesLength && n.Length > 0)
         {
             n = n[..^1];
         }
