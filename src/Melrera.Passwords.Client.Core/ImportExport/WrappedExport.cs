@@ -67,8 +67,8 @@ public static class WrappedExport
         // 25.
         var salt = wrapped.Slice(5, 16);
         var iterations = BinaryPrimitives.ReadUInt32LittleEndian(wrapped.Slice(21, 4));
-        var memoryKib = BinaryPrimitives.ReadUInt32LittleEndian(wrapped.Slice(25, 4));
-        if (iterations != 3u || memoryKib != 134217728u)
+        var memoryBytes = BinaryPrimitives.ReadUInt32LittleEndian(wrapped.Slice(25, 4));
+        if (iterations != 3u || memoryBytes != 134217728u)
             throw new ExternalVaultFormatException("Encrypted export uses unsupported KDF parameters.");
 
         using var mk = Argon2.DeriveMk(passphrase, salt);
