@@ -107,14 +107,14 @@ internal sealed class SessionAeadCipher : ISessionAead
     {
         ThrowIfDisposed();
         // CipherEnvelope.Seal produces: version_byte(1) + cipher_suite(1) + nonce + ct + tag.
-        var sealed24 = CipherEnvelope.Seal(_key, plaintext, aad);
+        var envelope = CipherEnvelope.Seal(_key, plaintext, aad);
         // Strip the version_byte + cipher_suite prefix; the ws envelope only
         // carries nonce || ct || tag.
-        var stripped = new byte[sealed24.Length - 2];
-        sealed24.AsSpan(2).CopyTo(stripped);
+        var stripped = new byte[envelope.Length - 2];
+        envelope.AsSpan(2).CopyTo(stripped);
         // The intermediate buffer holds ciphertext only, but it is wiped so no copy outlives the
         // call.
-        Wipe.Clear(sealed24);
+        Wipe.Clear(envelope);
         return stripped;
     }
 
