@@ -229,7 +229,7 @@ internal static class WsFrameIo
             ms.Write(buffer, 0, result.Count);
             // The size is checked after each fragment, so at most one extra 8 KiB chunk is
             // buffered past the cap before rejecting.
-            if (ms.Length > 1024 * 1024 + 12) // max payload + envelope overhead cap
+            if (ms.Length > FrameCodec.MaxPayloadBytes + FrameCodec.HeaderSize) // max payload + envelope overhead cap
                 throw new ProtocolException("TOO_LARGE", "WebSocket message exceeds max payload.");
             if (result.EndOfMessage) break;
         }
