@@ -346,7 +346,7 @@ public sealed class SyncClient : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         using X25519KeyPair eph = IdentityKeys.GenerateX25519();
-        byte[] nonceC = new byte[24];
+        byte[] nonceC = new byte[WsCrypto.NonceLength];
         RandomNumberGenerator.Fill(nonceC);
 
         AuthHelloMessage hello = new()
@@ -382,8 +382,8 @@ public sealed class SyncClient : IAsyncDisposable
             ProtocolJsonContext.Default.AuthChallengeMessage);
         // The server ephemeral key must be 32 bytes and its nonce 24 bytes, matching the sizes the
         // client sends.
-        if (challenge.ServerEphX25519Pk.Length != 32 ||
-            challenge.NonceS.Length != 24)
+        if (challenge.ServerEphX25519Pk.Length != WsCrypto.EphPkLength ||
+            challenge.NonceS.Length != WsCrypto.NonceLength)
         {
             throw new SyncException("PROTO", "AUTH_CHALLENGE is incomplete.");
         }
