@@ -52,7 +52,7 @@ public static class RecoveryEscrowClient
         ArgumentNullException.ThrowIfNull(recoveryKey);
         // An empty user id or a recovery key that is not 32 bytes returns quietly, in keeping with
         // the never-throws contract.
-        if (userId == Guid.Empty || recoveryKey.Length != 32) return;
+        if (userId == Guid.Empty || recoveryKey.Length != RecoveryKeyFormat.ByteLength) return;
         if (!OrgServerUrl.TryNormalize(origin, out var normalized, out _)) return;
 
         try
