@@ -400,7 +400,7 @@ public sealed class SyncEngine
             return;
         }
 
-        DateTimeOffset serverTs = DateTimeOffset.UtcNow;
+        DateTimeOffset now = DateTimeOffset.UtcNow;
         _db.UpsertItemVersion(new ItemVersionRow
         {
             VersionId = versionId,
@@ -411,7 +411,7 @@ public sealed class SyncEngine
             Epoch = op.Epoch,
             Envelope = op.Envelope,
             Deleted = op.Deleted || op.Kind == "item_delete",
-            ServerTs = serverTs
+            ServerTs = now
         });
         _db.UpsertItem(new ItemRow
         {
@@ -424,7 +424,7 @@ public sealed class SyncEngine
             Epoch = op.Epoch,
             Envelope = op.Envelope,
             Deleted = op.Deleted || op.Kind == "item_delete",
-            UpdatedAt = serverTs
+            UpdatedAt = now
         });
     }
 
