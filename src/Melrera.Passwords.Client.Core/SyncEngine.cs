@@ -315,7 +315,7 @@ public sealed class SyncEngine
     /// </summary>
     private static bool CanUpload(VaultRow vault, ItemRow item)
     {
-        if (item.Envelope.Length == 0 || item.AppFingerprint.Length != 32)
+        if (item.Envelope.Length == 0 || item.AppFingerprint.Length != AppFingerprint.Size)
         {
             return false;
         }
