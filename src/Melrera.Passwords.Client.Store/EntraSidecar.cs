@@ -66,9 +66,8 @@ public sealed class EntraSidecar
     /// </summary>
     private static void Validate(EntraSidecarDocument document)
     {
-        var ksp = document.Ksp;
         // Exact, case-sensitive match. "Passport" or " pcp" is rejected.
-        var kspValid = ksp is "passport" or "pcp";
+        var kspValid = document.Ksp is "passport" or "pcp";
         if (!kspValid)
         {
             throw new InvalidDataException("entra.wrap ksp must be passport or pcp.");
