@@ -64,9 +64,8 @@ public sealed class HelloSidecar
     /// </summary>
     private static void Validate(HelloSidecarDocument document)
     {
-        var ksp = document.Ksp;
         // Exact, case-sensitive match against the two accepted names.
-        var kspValid = ksp is "passport" or "pcp";
+        var kspValid = document.Ksp is "passport" or "pcp";
         if (!kspValid)
         {
             throw new InvalidDataException("hello.ngc ksp must be passport or pcp.");
