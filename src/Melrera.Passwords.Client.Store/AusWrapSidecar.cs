@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Melrera.Passwords.Crypto;
 
 namespace Melrera.Passwords.Client.Store;
 
@@ -64,22 +65,22 @@ public sealed class AusWrapSidecar
     {
         // Fixed sizes: 16-byte salt, 256-byte password and recovery envelopes, 512-byte keybag. A
         // missing field stays empty and fails here.
-        if (document.Salt.Length != 16)
+        if (document.Salt.Length != KeyHierarchy.SaltSize)
         {
             throw new InvalidDataException("aus.wrap salt must be 16 bytes.");
         }
 
-        if (document.AusWrapPw.Length != 256)
+        if (document.AusWrapPw.Length != KeyHierarchy.AusWrapEnvelopeLength)
         {
             throw new InvalidDataException("aus.wrap password envelope must be 256 bytes.");
         }
 
-        if (document.AusWrapRk.Length != 256)
+        if (document.AusWrapRk.Length != KeyHierarchy.AusWrapEnvelopeLength)
         {
             throw new InvalidDataException("aus.wrap recovery envelope must be 256 bytes.");
         }
 
-        if (document.Keybag.Length != 512)
+        if (document.Keybag.Length != KeyHierarchy.KeybagEnvelopeLength)
         {
             throw new InvalidDataException("aus.wrap keybag envelope must be 512 bytes.");
         }
