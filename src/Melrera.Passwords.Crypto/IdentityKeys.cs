@@ -58,7 +58,7 @@ public static class IdentityKeys
     /// <summary>Generates an Ed25519 keypair from a fresh 32-byte seed.</summary>
     public static Ed25519KeyPair GenerateEd25519()
     {
-        using SecureBuffer seed = SecureBuffer.Random(32);
+        using SecureBuffer seed = SecureBuffer.Random(SodiumInterop.CryptoSignSeedBytes);
         // The helper copies the seed, so the random seed can be disposed here while the pair keeps
         // its own copy.
         return FromEd25519Seed(seed);
@@ -69,8 +69,8 @@ public static class IdentityKeys
     {
         ArgumentNullException.ThrowIfNull(seed);
 
-        byte[] publicKey = new byte[32];
-        SecureBuffer secret = SecureBuffer.Allocate(64);
+        byte[] publicKey = new byte[SodiumInterop.CryptoSignPublicKeyBytes];
+        SecureBuffer secret = SecureBuffer.Allocate(SodiumInterop.CryptoSignSecretKeyBytes);
         try
         {
             // libsodium fills a 64-byte secret key and the 32-byte public key from the 32-byte
@@ -95,7 +95,7 @@ public static class IdentityKeys
     {
         ArgumentNullException.ThrowIfNull(secretKey);
 
-        SecureBuffer seed = SecureBuffer.Allocate(32);
+        SecureBuffer seed = SecureBuffer.Allocate(SodiumInterop.CryptoSignSeedBytes);
         try
         {
             // Recovers the 32-byte seed that the keybag stores from the 64-byte libsodium secret
@@ -114,7 +114,7 @@ public static class IdentityKeys
     public static byte[] Sign(SecureBuffer secretKey, ReadOnlySpan<byte> message)
     {
         ArgumentNullException.ThrowIfNull(secretKey);
-        byte[] signature = new byte[64];
+        byte[] signature = new byte[SodiumInterop.CryptoSignBytes];
         SodiumInterop.SignDetached(secretKey.ReadOnlySpan, message, signature);
         return signature;
     }
@@ -129,7 +129,7 @@ public static class IdentityKeys
     /// <summary>Generates an X25519 keypair from a fresh 32-byte secret scalar.</summary>
     public static X25519KeyPair GenerateX25519()
     {
-        using SecureBuffer secret = SecureBuffer.Random(32);
+        using SecureBuffer secret = SecureBuffer.Random(SodiumInterop.CryptoScalarmultCurve25519ScalarBytes);
         return FromX25519SecretKey(secret);
     }
 
@@ -149,7 +149,7 @@ public static class IdentityKeys
     /// <summary>Derives an X25519 public key from a 32-byte secret scalar.</summary>
     public static byte[] X25519PublicFromSecret(ReadOnlySpan<byte> secretKey)
     {
-        byte[] publicKey = new byte[32];
+        byte[] publicKey = new byte[SodiumInterop.CryptoScalarmultCurve25519Bytes];
         SodiumInterop.ScalarmultBase(secretKey, publicKey);
         return publicKey;
     }
@@ -161,7 +161,7 @@ public static class IdentityKeys
     {
         ArgumentNullException.ThrowIfNull(secretKey);
 
-        SecureBuffer shared = SecureBuffer.Allocate(32);
+        SecureBuffer shared = SecureBuffer.Allocate(SodiumInterop.CryptoScalarmultCurve25519Bytes);
         try
         {
             // The raw shared point is not uniform key material, hence the HKDF requirement stated
