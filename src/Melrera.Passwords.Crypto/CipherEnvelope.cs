@@ -27,7 +27,7 @@ public readonly struct CipherEnvelope
     public static byte[] Seal(SecureBuffer key, ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> aad)
     {
         ArgumentNullException.ThrowIfNull(key);
-        if (key.Length != 32)
+        if (key.Length != SodiumInterop.CryptoAeadXChaCha20Poly1305IetfKeyBytes)
             throw new ArgumentException("Envelope key must be 32 bytes.", nameof(key));
 
         // Overhead is 42 bytes, so a 32-byte plaintext becomes a 74-byte envelope.
@@ -35,7 +35,7 @@ public readonly struct CipherEnvelope
         envelope[0] = Version;
         envelope[1] = AlgXChaCha20Poly1305;
 
-        Span<byte> nonce = envelope.AsSpan(2, 24);
+        Span<byte> nonce = envelope.AsSpan(2, SodiumInterop.CryptoAeadXChaCha20Poly1305IetfNpubBytes);
         // A fresh random 24-byte nonce per seal is what lets one key seal many envelopes; it is
         // written straight into the header so it travels with the ciphertext.
         SodiumInterop.Random(nonce);
@@ -50,7 +50,7 @@ public readonly struct CipherEnvelope
     public static SecureBuffer Open(SecureBuffer key, ReadOnlySpan<byte> envelope, ReadOnlySpan<byte> aad)
     {
         ArgumentNullException.ThrowIfNull(key);
-        if (key.Length != 32)
+        if (key.Length != SodiumInterop.CryptoAeadXChaCha20Poly1305IetfKeyBytes)
             throw new ArgumentException("Envelope key must be 32 bytes.", nameof(key));
         // Checking length first guarantees the header reads and the Allocate below never see a
         // negative size; an envelope of exactly 42 bytes opens to an empty plaintext.
@@ -61,7 +61,7 @@ public readonly struct CipherEnvelope
         if (envelope[1] != AlgXChaCha20Poly1305)
             throw new CryptographicException("Unsupported cipher envelope algorithm.");
 
-        ReadOnlySpan<byte> nonce = envelope.Slice(2, 24);
+        ReadOnlySpan<byte> nonce = envelope.Slice(2, SodiumInterop.CryptoAeadXChaCha20Poly1305IetfNpubBytes);
         ReadOnlySpan<byte> sealedBox = envelope[HeaderLength..];
 
         // Plaintext length is the sealed box minus the 16-byte tag.
