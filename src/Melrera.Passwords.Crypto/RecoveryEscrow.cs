@@ -21,7 +21,7 @@ public static class RecoveryEscrow
     {
         if (recoveryKey.Length != KeyHierarchy.KeySize)
             throw new ArgumentException("Recovery key must be 32 bytes.", nameof(recoveryKey));
-        if (orgEscrowPublicKey.Length != 32)
+        if (orgEscrowPublicKey.Length != SodiumInterop.CryptoBoxPublicKeyBytes)
             throw new ArgumentException("Org escrow public key must be 32 bytes.", nameof(orgEscrowPublicKey));
         if (userId == Guid.Empty)
             throw new ArgumentException("User id is required.", nameof(userId));
