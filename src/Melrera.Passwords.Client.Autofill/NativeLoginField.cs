@@ -52,10 +52,10 @@ internal sealed record NativeLoginField(nint Hwnd, bool IsPassword, int ProcessI
     public static bool TrySetText(nint hwnd, string text)
         => SendMessageTimeout(hwnd, WmSetText, 0, text, SmtoAbortIfHung, 1000, out var done) != 0 && done != 0;
 
-    /// <summary>The nearest earlier plain edit beside <paramref name="password"/> (tab order), or 0.</summary>
-    public static nint UsernameFieldBefore(nint password)
+    /// <summary>The nearest earlier plain edit beside <paramref name="passwordField"/> (tab order), or 0.</summary>
+    public static nint UsernameFieldBefore(nint passwordField)
     {
-        for (var (h, i) = (GetWindow(password, GwHwndPrev), 0); h != 0 && i < 20; h = GetWindow(h, GwHwndPrev), i++)
+        for (var (h, i) = (GetWindow(passwordField, GwHwndPrev), 0); h != 0 && i < 20; h = GetWindow(h, GwHwndPrev), i++)
         {
             if (IsEdit(h) && !IsPasswordEdit(h))
                 return h;
