@@ -76,10 +76,10 @@ public static class ExtensionAllowlist
     public static string Normalize(string extensionId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(extensionId);
-        var e = extensionId.Trim();
-        if (e.StartsWith("chrome-extension://", StringComparison.OrdinalIgnoreCase) && !e.EndsWith('/'))
-            e += "/";
-        return e;
+        var id = extensionId.Trim();
+        if (id.StartsWith("chrome-extension://", StringComparison.OrdinalIgnoreCase) && !id.EndsWith('/'))
+            id += "/";
+        return id;
     }
 
     // Chromium-family IDs use a `chrome-extension://` origin; a Firefox gecko ID is an `@`-shaped name.
