@@ -276,7 +276,7 @@ public sealed class ItemListViewModel : ViewModelBase
                 _io.Dispose();
                 newIo = _unlock.CreateImportExport();
             }
-            catch (Exception sure) when (IsClosedVault(sure))
+            catch (Exception reopenError) when (IsClosedVault(reopenError))
             {
                 return;
             }
