@@ -21,7 +21,7 @@ namespace Melrera.Passwords.Client.App.Views
         /// Connects this view to the view model's request events. The view model raises them and
         /// this view shows the matching dialogs and confirmations.
         /// </summary>
-        void WireCreateTeam()
+        void WireViewModelRequests()
         {
             if (DataContext is ItemListViewModel vm)
             {
@@ -54,7 +54,7 @@ namespace Melrera.Passwords.Client.App.Views
             // assigned after construction rather than in the constructor.
             if (ReferenceEquals(e.Property, DataContextProperty))
             {
-                WireCreateTeam();
+                WireViewModelRequests();
             }
         }
 
