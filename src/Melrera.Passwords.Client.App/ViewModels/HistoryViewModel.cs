@@ -253,7 +253,7 @@ public sealed class HistoryViewModel : ViewModelBase
 
         // Otherwise only a plain v2 item envelope can be read; any other (v1 envelope, no
         // envelope, or one the vault key did not open) stays masked.
-        if (envelope.Length == 0 || envelope[0] != 2)
+        if (envelope.Length == 0 || envelope[0] != ItemPlaintext.Version)
         {
             return PasswordHiddenMask;
         }
