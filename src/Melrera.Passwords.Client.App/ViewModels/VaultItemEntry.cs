@@ -185,7 +185,7 @@ public sealed class VaultItemEntry
     {
         // A version byte other than 2, or an empty payload, is not opened at all and yields blank
         // fields; FromRow then uses the item id as the title.
-        if (envelope.Length == 0 || envelope[0] != 2)
+        if (envelope.Length == 0 || envelope[0] != ItemPlaintext.Version)
         {
             return new ItemMetadataFields();
         }
