@@ -220,7 +220,7 @@ public sealed class HistoryVersionEntry
         // Only envelopes whose first byte is 2 are opened. Empty or other envelopes get empty
         // fields, so the list still shows them as "Saved version".
         if (envelope.Length == 0
-            || envelope[0] != 2)
+            || envelope[0] != ItemPlaintext.Version)
         {
             return new ItemMetadataFields();
         }
