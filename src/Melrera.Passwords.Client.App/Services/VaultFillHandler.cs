@@ -143,7 +143,7 @@ internal sealed class VaultFillHandler : IFillHandler
 
         // The password is generated only after consent: 20 characters drawn from lower, upper,
         // digit and symbol sets.
-        var generated = PasswordGenerator.Generate(20, lower: true, upper: true, digits: true, symbols: true);
+        var generated = PasswordGenerator.Generate(PasswordGenerator.DefaultLength, lower: true, upper: true, digits: true, symbols: true);
         try
         {
             io.SaveWebLogin(origin, username, generated, _preferredVaultId?.Invoke());
