@@ -153,7 +153,7 @@ public partial class ItemEditorDialog : Window
     private void GeneratePassword_Click(object sender, RoutedEventArgs e)
     {
         byte[] generated = Encoding.UTF8.GetBytes(
-            PasswordGenerator.Generate(20, true, true, true, true));
+            PasswordGenerator.Generate(PasswordGenerator.DefaultLength, true, true, true, true));
         try
         {
             PasswordBox.ReplaceUtf8(generated);
