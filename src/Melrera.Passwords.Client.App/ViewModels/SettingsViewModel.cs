@@ -28,10 +28,8 @@ public sealed class SettingsViewModel : ViewModelBase
         // Disabled while _busy is set, so a second probe cannot start during one in progress.
         TestServerCommand = new DelegateCommand(async () => await TestServerAsync(), () => !_busy);
         CloseCommand = new DelegateCommand(RequestClose);
-        var tenant = doc.EntraTenantId ?? "";
-        var client = doc.EntraClientId ?? "";
-        EntraTenantId = tenant;
-        EntraClientId = client;
+        EntraTenantId = doc.EntraTenantId ?? "";
+        EntraClientId = doc.EntraClientId ?? "";
         AllowEntraUnlock = doc.AllowEntraUnlockEnabled;
         // Read once from the stored settings: the tenant must parse as a GUID and the client ID
         // must not be blank. Later edits to the settings file are not picked up by this instance.
