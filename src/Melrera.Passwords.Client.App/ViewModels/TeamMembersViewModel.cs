@@ -224,8 +224,7 @@ public sealed class TeamMembersViewModel : ViewModelBase
         StatusMessage = null;
         try
         {
-            var status = await _admin.ShareAsync(VaultId, Email.Trim(), NewRole);
-            StatusMessage = status;
+            StatusMessage = await _admin.ShareAsync(VaultId, Email.Trim(), NewRole);
             // The e-mail is cleared only after the server accepted the share. On failure it stays
             // for a retry.
             Email = "";
