@@ -585,10 +585,10 @@ public sealed class ItemListViewModel : ViewModelBase
         ReplaceItems(entries);
     }
 
-    private void ReplaceItems(IReadOnlyList<VaultItemEntry> rows)
+    private void ReplaceItems(IReadOnlyList<VaultItemEntry> entries)
     {
         _allItems.Clear();
-        _allItems.AddRange(rows);
+        _allItems.AddRange(entries);
         RebuildFolders();
         RefreshVisibleItems();
         Raise(nameof(IsEmpty));
