@@ -19,26 +19,26 @@ internal static class ItemListSession
         ArgumentNullException.ThrowIfNull(unlock);
         ArgumentNullException.ThrowIfNull(wire);
 
-        ItemListViewModel item;
+        ItemListViewModel items;
         // First show builds a new list, wires it before loading so handlers see the first load,
         // then loads from the unlock service.
         if (current is null)
         {
-            item = new ItemListViewModel(clipboard: new WpfClipboard());
-            wire(item);
-            item.Reload(unlock);
+            items = new ItemListViewModel(clipboard: new WpfClipboard());
+            wire(items);
+            items.Reload(unlock);
         }
         else
         {
-            item = current;
+            items = current;
             // An existing list is refreshed in place to keep the user's position instead of being
             // rebuilt.
-            item.RefreshKeepingPlace();
+            items.RefreshKeepingPlace();
         }
 
         // A blank status leaves any current message in place.
         if (!string.IsNullOrWhiteSpace(status))
-            item.SetIoMessage(status);
-        return item;
+            items.SetIoMessage(status);
+        return items;
     }
 }
