@@ -21,18 +21,18 @@ public static class LocalVaultLocator
     public static IReadOnlyList<UserStoreLayout> FindExisting(string? root = null)
     {
         // A blank root falls back to the default store root; whitespace counts as blank.
-        var r = string.IsNullOrWhiteSpace(root) ? UserStoreLayout.DefaultRoot : root;
-        if (!Directory.Exists(r))
+        var storeRoot = string.IsNullOrWhiteSpace(root) ? UserStoreLayout.DefaultRoot : root;
+        if (!Directory.Exists(storeRoot))
             return Array.Empty<UserStoreLayout>();
 
         var found = new List<(UserStoreLayout Layout, DateTimeOffset LastUsedUtc)>();
-        foreach (var dir in Directory.EnumerateDirectories(r))
+        foreach (var dir in Directory.EnumerateDirectories(storeRoot))
         {
             // Only folders named as a GUID are candidates; other folders under the root are
             // ignored.
             if (!Guid.TryParse(Path.GetFileName(dir), out var userId))
                 continue;
-            var layout = new UserStoreLayout(userId, r);
+            var layout = new UserStoreLayout(userId, storeRoot);
             // Without the device sidecar the folder can't unlock, so it isn't reported as a vault.
             if (!File.Exists(layout.DeviceJsonPath))
                 continue;
