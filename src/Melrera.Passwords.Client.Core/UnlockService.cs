@@ -760,8 +760,8 @@ public sealed class UnlockService : IUnlockService, IDisposable
                 };
             }
 
-            // Personal DEKs are upserted into the vault before the sidecars are written. These
-            // rows are not restored if Rekey fails below.
+            // Personal DEKs are upserted into the vault before the sidecars are written. If Rekey
+            // fails below, these rows are wrapped back under the old WK.
             RewrapPersonalDeks(vault, oldWk, newWk);
 
             var sidecar = new AusWrapSidecar(_layout);
@@ -792,6 +792,7 @@ public sealed class UnlockService : IUnlockService, IDisposable
                 RestoreFile(deviceSidecar.WrapPath, previousDeviceWrap);
                 RestoreFile(helloSidecar.Path, helloBackup);
                 RestoreFile(entraSidecar.Path, entraBackup);
+                RewrapPersonalDeks(vault, newWk, oldWk);
                 throw;
             }
 
