@@ -62,7 +62,8 @@ public sealed class EntraUnlock : IEntraAuth
 
     /// <summary>
     /// Rejects a blank client id or an empty tenant id before MSAL sees them. On Windows, sign-in
-    /// goes through the OS broker with a shared token cache.
+    /// goes through the OS broker. The token cache is shared by every app built here, so a silent
+    /// request finds the account that an earlier sign-in cached.
     /// </summary>
     private static IPublicClientApplication Build(EntraClientOptions options)
     {
@@ -90,9 +91,9 @@ public sealed class EntraUnlock : IEntraAuth
             // Resolved lazily on each request, so a window created after the app is built can
             // still act as the broker's parent.
             builder = builder.WithParentActivityOrWindow(() => ResolveParent(options));
-            builder = builder.WithCacheOptions(CacheOptions.EnableSharedCacheOptions);
         }
 
+        builder = builder.WithCacheOptions(CacheOptions.EnableSharedCacheOptions);
         return builder.Build();
     }
 
